@@ -1,0 +1,21 @@
+namespace Calriza.MachineSetup
+{
+    public class ChromeOptions
+    {
+        public ChromeOptions()
+        {
+            Chromex86Exe = "chrome_installer.exe";
+            Chromex64Exe = "chrome_installer.exe";
+            WebUrl = "http://downloads.example/setup/exe";
+            SetupCommandLineParameters = "/silent /install";
+        }
+
+        public string Chromex86Exe { get; set; }
+
+        public string Chromex64Exe { get; set; }
+
+        public string WebUrl { get; set; }
+
+        public string SetupCommandLineParameters { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+namespace Calriza.MachineSetup
+{
+    public class DotNet462Options
+    {
+        public DotNet462Options()
+        {
+            Dotnet462Exe = "NDP462-KB3151800-x86-x64-AllOS-ENU.exe";
+            WebUrl = @"http://setup-server.example/files/exe";
+
+            SetupConfigurationFile = "MicRooCerAut2011_2011_03_22.crt";
+            SetupConfigurationFileWebUrl = @"http://setup-server.example/files/configuration";
+            SetupCommandLineParameters = "/q /norestart";
+        }
+
+        public string Dotnet462Exe { get; set; }
+        public string WebUrl { get; set; }
+
+        public string SetupConfigurationFile { get; set; }
+        public string SetupConfigurationFileWebUrl { get; set; }
+
+        public string SetupCommandLineParameters { get; set; }
+    }
+}

@@ -1,0 +1,225 @@
+using System;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using MachineSetup.Utils;
+using log4net;
+
+namespace Calriza.MachineSetup
+{
+
+    /// <summary>
+    /// Ensures three root certificates are in the local machine's trusted root store. A missing one
+    /// is installed only if its file can be had and its thumbprint matches the configured one.
+    /// </summary>
+    public class Fina
+    {
+        private readonly ILog _log;
+        private readonly IProgressHelper _progressHelper;
+
+        public Fina(ILog log, IProgressHelper progressHelper)
+        {
+            if (log == null) throw new ArgumentNullException("log");
+            if (progressHelper == null) throw new ArgumentNullException("progressHelper");
+            _log = log;
+            _progressHelper = progressHelper;
+        }
+
+        public void Install(FinaOptions options)
+        {
+            _log.Info("Provjeravam FINA certifikate");
+            // The flags start true, so a certificate that is already installed, or whose file
+            // needs no download, does not count as a failure in the final summary.
+            bool certExists = true;
+            bool certExists1 = true;
+            bool certExists2 = true;
+            // Separates "nothing had to be installed" from "something was attempted", which picks
+            // the summary message at the end.
+            bool installationPerformed = false;
+            
+            _log.DebugFormat("Provjeravam Fina certifikat {0}", options.RootCaCertFile);
+
+            if (!CertificateUtils.CertificateExists(StoreName.Root, StoreLocation.LocalMachine,
+                    options.RootCaCertThumbprint))
+            {
+                _log.DebugFormat("Fina certifikat {0} nije instaliran", options.RootCaCertFile);
+
+                // When no download is reported as needed, the file already at that location is
+                // read as is.
+                if (FileLocations.ConfigurationNeedsDownload(FileLocations.FinaRootCaCertFileLocation(options)))
+                {
+                    _log.DebugFormat("Preuzimam Fina certifikat {0}", options.RootCaCertFile);
+                    var client = FileLocations.DownloadConfiguration(FileLocations.FinaRootCaCertFileLocation(options), null);
+                    certExists = _progressHelper.DownloadWithProgress(client);
+                    if (!certExists)
+                    {
+                        _log.ErrorFormat("Fina certifikat {0} nije ispravno preuzet. Neće biti instaliran!",
+                            options.RootCaCertFile);
+                    }
+                }
+
+                if (certExists)
+                {
+                    // Reads from the same location the download was written to.
+                    byte[] cert = File.ReadAllBytes(FileLocations.FinaRootCaCertFileLocation(options));
+
+                    // The bytes are added to the trusted root store only if they match the
+                    // expected thumbprint, so a wrong or damaged file never becomes a trusted
+                    // root.
+                    if (ThumbprintMatches(cert, options.RootCaCertThumbprint))
+                    {
+                        _log.DebugFormat("Instaliram Fina certifikat {0}", options.RootCaCertFile);
+                        CertificateUtils.AddCertificate(StoreName.Root, StoreLocation.LocalMachine, cert);
+                        _log.DebugFormat("Fina certifikat {0} uspješno instaliran", options.RootCaCertFile);
+
+                        installationPerformed = true;
+                    }
+                    else
+                    {
+                        // A thumbprint mismatch counts as a failure, like a failed download.
+                        certExists = false;
+                        _log.ErrorFormat("Fina certifikat {0} ne odgovara očekivanom otisku. Neće biti instaliran!",
+                            options.RootCaCertFile);
+                    }
+                }
+            }
+            else
+            {
+                _log.DebugFormat("Fina certifikat {0} je već instaliran", options.RootCaCertFile);
+            }
+
+            // Same check, download, verify and install sequence as above, for the second
+            // certificate, with its own flag.
+            _log.DebugFormat("Provjeravam Fina certifikat {0}", options.RootRdcca2015CertFile);
+
+            if (!CertificateUtils.CertificateExists(StoreName.Root, StoreLocation.LocalMachine,
+                    options.RootRdcca2015Thumbprint))
+            {
+                _log.DebugFormat("Fina certifikat {0} nije instaliran", options.RootRdcca2015CertFile);
+
+                if (FileLocations.ConfigurationNeedsDownload(FileLocations.FinaRootRdcca2015CertFileLocation(options)))
+                {
+                    _log.DebugFormat("Preuzimam Fina certifikat {0}", options.RootRdcca2015CertFile);
+                    var client =
+                        FileLocations.DownloadConfiguration(
+                            FileLocations.FinaRootRdcca2015CertFileLocation(options), null);
+                    certExists1 = _progressHelper.DownloadWithProgress(client);
+                    if (!certExists1)
+                    {
+                        _log.ErrorFormat("Fina certifikat {0} nije ispravno preuzet. Neće biti instaliran!",
+                            options.RootRdcca2015CertFile);
+                    }
+                }
+
+                if (certExists1)
+                {
+                    byte[] cert = File.ReadAllBytes(FileLocations.FinaRootRdcca2015CertFileLocation(options));
+
+                    if (ThumbprintMatches(cert, options.RootRdcca2015Thumbprint))
+                    {
+                        _log.DebugFormat("Instaliram Fina certifikat {0}", options.RootRdcca2015CertFile);
+                        CertificateUtils.AddCertificate(StoreName.Root, StoreLocation.LocalMachine, cert);
+                        _log.DebugFormat("Fina certifikat {0} uspješno instaliran", options.RootRdcca2015CertFile);
+
+                        installationPerformed = true;
+                    }
+                    else
+                    {
+                        certExists1 = false;
+                        _log.ErrorFormat("Fina certifikat {0} ne odgovara očekivanom otisku. Neće biti instaliran!",
+                            options.RootRdcca2015CertFile);
+                    }
+                }
+            }
+            else
+            {
+                _log.DebugFormat("Fina certifikat {0} je već instaliran", options.RootRdcca2015CertFile);
+            }
+            
+            // Same sequence again for the third certificate.
+            _log.DebugFormat("Provjeravam Fina certifikat {0}", options.Rdctduca2015CertFile);
+
+            if (!CertificateUtils.CertificateExists(StoreName.Root, StoreLocation.LocalMachine,
+                    options.Rdctduca2015Thumbprint))
+            {
+                _log.DebugFormat("Fina certifikat {0} nije instaliran", options.Rdctduca2015CertFile);
+
+                if (FileLocations.ConfigurationNeedsDownload(FileLocations.FinaRdctduca2015CertFileLocation(options)))
+                {
+                    _log.DebugFormat("Preuzimam Fina certifikat {0}", options.Rdctduca2015CertFile);
+                    var client =
+                        FileLocations.DownloadConfiguration(
+                            FileLocations.FinaRdctduca2015CertFileLocation(options), null);
+                    certExists2 = _progressHelper.DownloadWithProgress(client);
+                    if (!certExists2)
+                    {
+                        _log.ErrorFormat("Fina certifikat {0} nije ispravno preuzet. Neće biti instaliran!",
+                            options.Rdctduca2015CertFile);
+                    }
+                }
+
+                if (certExists2)
+                {
+                    byte[] cert = File.ReadAllBytes(FileLocations.FinaRdctduca2015CertFileLocation(options));
+
+                    if (ThumbprintMatches(cert, options.Rdctduca2015Thumbprint))
+                    {
+                        _log.DebugFormat("Instaliram Fina certifikat {0}", options.Rdctduca2015CertFile);
+                        CertificateUtils.AddCertificate(StoreName.Root, StoreLocation.LocalMachine, cert);
+                        _log.DebugFormat("Fina certifikat {0} uspješno instaliran", options.Rdctduca2015CertFile);
+
+                        installationPerformed = true;
+                    }
+                    else
+                    {
+                        certExists2 = false;
+                        _log.ErrorFormat("Fina certifikat {0} ne odgovara očekivanom otisku. Neće biti instaliran!",
+                            options.Rdctduca2015CertFile);
+                    }
+                }
+            }
+            else
+            {
+                _log.DebugFormat("Fina certifikat {0} je već instaliran", options.Rdctduca2015CertFile);
+            }
+
+            // The error summary is written only if at least one certificate was added. One failed
+            // certificate among three turns the whole result into an error.
+            if (installationPerformed)
+            {
+                if (certExists && certExists1 && certExists2)
+                {
+                    _log.Info("Fina certifikati uspješno instalirani");
+                }
+                else
+                    _log.Error("Fina certifikati nisu ispravno instalirani");
+            }
+            else
+            {
+                _log.DebugFormat("FINA certifikati su već instalirani.");
+            }
+        }
+
+        /// <summary>
+        /// Returns false for an empty expected thumbprint and for bytes that do not parse as a
+        /// certificate, instead of throwing.
+        /// </summary>
+        private static bool ThumbprintMatches(byte[] cert, string expectedThumbprint)
+        {
+            if (string.IsNullOrEmpty(expectedThumbprint)) return false;
+            try
+            {
+                using (var certificate = new X509Certificate2(cert))
+                {
+                    // Spaces are dropped and case is ignored, so "ab cd 12" compares equal to a
+                    // thumbprint of "ABCD12".
+                    string expected = expectedThumbprint.Replace(" ", string.Empty);
+                    return string.Equals(certificate.Thumbprint, expected, StringComparison.OrdinalIgnoreCase);
+                }
+            }
+            catch (System.Security.Cryptography.CryptographicException)
+            {
+                return false;
+            }
+        }
+    }
+}
