@@ -3,11 +3,12 @@ using System.IO;
 namespace MachineSetup.Properties
 {
     /// <summary>
-    /// Resources embedded by the project file: log4netconfig is the shared log4net.config.
+    /// Resources embedded by the project file: log4netconfig is ../log4net.config, the log4net
+    /// configuration that MachineSetup, Calriza.MachineSetup and Cybevex load by default.
     /// </summary>
-    internal static class Resources
+    public static class Resources
     {
-        internal static byte[] log4netconfig
+        public static byte[] log4netconfig
         {
             get
             {
