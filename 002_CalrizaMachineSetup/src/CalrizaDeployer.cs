@@ -974,7 +974,7 @@ namespace Calriza.MachineSetup
             // (local) only for applications that will use tcp/ip to connect to a named instance of Database Engine
 
             Log.DebugFormat("Tražim šifru servera za instancu {0}", instanceName);
-            var sqlServer = new SqlServer(instanceName);
+            var sqlServer = new global::MachineSetup.SqlServer(instanceName);
             if (sqlServer.IsInstalled())
             {
                 string sqlServerAddress = string.Equals(instanceName.ToLower(), "MSSQLSERVER".ToLower(), StringComparison.InvariantCultureIgnoreCase) ? @"(LOCAL)" : @"(LOCAL)\" + instanceName;
@@ -1027,7 +1027,7 @@ namespace Calriza.MachineSetup
             int?  existingSifra = GetSifraServera(instanceName);
             if (existingSifra != null) Log.DebugFormat("Pronađena je postojeća šifra servera {0} za instancu {1}", existingSifra.Value, instanceName);
             Log.DebugFormat("Podešavam šifru servera za instancu {0}", instanceName);
-            var sqlServer = new SqlServer(instanceName);
+            var sqlServer = new global::MachineSetup.SqlServer(instanceName);
             if (sqlServer.IsInstalled())
             {
                 string sqlServerAddress = string.Equals(instanceName.ToLower(), "MSSQLSERVER".ToLower(), StringComparison.InvariantCultureIgnoreCase) ? @"(LOCAL)" : @"(LOCAL)\" + instanceName;

@@ -10,6 +10,8 @@ namespace Calriza.MachineSetup
 
             SqlDatabasesDirectory = @"%PROGRAMFILES%\Calriza\Baze";
             SqlServerAddress = "192.168.5.32";
+            // The program's configuration file (appSettings) may point it elsewhere.
+            SqlServerAddress = System.Configuration.ConfigurationManager.AppSettings["SqlServerAddress"] ?? SqlServerAddress;
             SqlServerUsername = "sa";
             SqlServerPassword = "<sql-password>";
 

@@ -5,6 +5,8 @@ namespace Calriza.MachineSetup
         static DirectoryOptions()
         {
             SourcesRoot = @"\\192.168.5.32\Visual\Cybevex";
+            // The program's configuration file (appSettings) may point it elsewhere.
+            SourcesRoot = System.Configuration.ConfigurationManager.AppSettings["SourcesRoot"] ?? SourcesRoot;
 
             DownloadRoot = @"%TEMP%\Cybevex";
 

@@ -46,7 +46,7 @@ namespace Calriza.MachineSetup
             if (clientAdapterName == null) throw new ArgumentNullException("clientAdapterName");
 
             return global::MachineSetup.OpenVpn.IsInstalled() &&
-                   TapDriver.GetInstalledTapAdapters()
+                   global::MachineSetup.TapDriver.GetInstalledTapAdapters()
                        .Any(
                            x =>
                                string.Equals(x.Name, clientAdapterName,
@@ -61,7 +61,7 @@ namespace Calriza.MachineSetup
         public bool IsServerInstalled(string serverAdapterName)
         {
             return global::MachineSetup.OpenVpn.IsInstalled() &&
-                   TapDriver.GetInstalledTapAdapters()
+                   global::MachineSetup.TapDriver.GetInstalledTapAdapters()
                        .Any(
                            x =>
                                string.Equals(x.Name, serverAdapterName,
@@ -81,10 +81,10 @@ namespace Calriza.MachineSetup
 
             // If any of OpenVPN, the TAP driver or the service is missing, the installer runs.
             // Otherwise only the post-install configuration is repeated in the else branch.
-            if (!global::MachineSetup.OpenVpn.IsInstalled() || !TapDriver.IsInstalled() ||
+            if (!global::MachineSetup.OpenVpn.IsInstalled() || !global::MachineSetup.TapDriver.IsInstalled() ||
                 !global::MachineSetup.OpenVpn.IsServiceInstalled())
             {
-                _log.Info(!TapDriver.IsInstalled() ? "TAP driver nije instaliran." : "TAP driver je instaliran");
+                _log.Info(!global::MachineSetup.TapDriver.IsInstalled() ? "TAP driver nije instaliran." : "TAP driver je instaliran");
                 _log.Info(!global::MachineSetup.OpenVpn.IsInstalled()
                     ? "OpenVpn nije instaliran."
                     : "OpenVpn je instaliran, ali njegov Windows servis nije.");
@@ -163,7 +163,7 @@ namespace Calriza.MachineSetup
                         // it when no adapter with the configured name exists.
                         _log.Info("OpenVpn je instaliran");
                         // Remove TAP Adapters
-                        var removeTapAdaptersTask = taskFactory.StartNew(() => TapDriver.RemoveTapAdapters());
+                        var removeTapAdaptersTask = taskFactory.StartNew(() => global::MachineSetup.TapDriver.RemoveTapAdapters());
                         _progressHelper.ShowIndeterminateProgress(() => removeTapAdaptersTask.IsCompleted);
                     }
                     else
@@ -369,7 +369,7 @@ namespace Calriza.MachineSetup
                 _log.Error("Instalacija OpenVpn servera neuspješna. OpenVpn nije instaliran.");
                 return false;
             }
-            if (!TapDriver.IsInstalled())
+            if (!global::MachineSetup.TapDriver.IsInstalled())
             {
                 _log.Error("Instalacija OpenVpn servera neuspješna. TAP upravljački program nije instaliran.");
                 return false;
@@ -379,7 +379,7 @@ namespace Calriza.MachineSetup
             var adapterName = options.ServerAdapterName;
             //  Check if adapter with proper name exists
             var tapAdapterWithCorrectName =
-                TapDriver.GetInstalledTapAdapters().SingleOrDefault(x => x.Name.ToLower() == adapterName.ToLower());
+                global::MachineSetup.TapDriver.GetInstalledTapAdapters().SingleOrDefault(x => x.Name.ToLower() == adapterName.ToLower());
             if (tapAdapterWithCorrectName != null)
             {
                 if (tapAdapterWithCorrectName.Name != adapterName)
@@ -389,7 +389,7 @@ namespace Calriza.MachineSetup
             {
                 // AddTapAdapter may return null. The adapter is then not renamed, and the
                 // IsServerInstalled check below decides the result.
-                NetworkInterface nic = TapDriver.AddTapAdapter();
+                NetworkInterface nic = global::MachineSetup.TapDriver.AddTapAdapter();
                 if (nic != null)
                     NetworkUtils.RenameNetworkInterface(nic, adapterName);
             }
@@ -418,7 +418,7 @@ namespace Calriza.MachineSetup
                 _log.Error("Instalacija OpenVpn klijenta neuspješna. OpenVpn nije instaliran.");
                 return false;
             }
-            if (!TapDriver.IsInstalled())
+            if (!global::MachineSetup.TapDriver.IsInstalled())
             {
                 _log.Error("Instalacija OpenVpn klijenta neuspješna. TAP upravljački program nije instaliran.");
                 return false;
@@ -428,7 +428,7 @@ namespace Calriza.MachineSetup
             var adapterName = options.ClientAdapterName;
             //  Check if adapter with proper name exists
             var tapAdapterWithCorrectName =
-                TapDriver.GetInstalledTapAdapters().SingleOrDefault(x => x.Name.ToLower() == adapterName.ToLower());
+                global::MachineSetup.TapDriver.GetInstalledTapAdapters().SingleOrDefault(x => x.Name.ToLower() == adapterName.ToLower());
             if (tapAdapterWithCorrectName != null)
             {
                 if (tapAdapterWithCorrectName.Name != adapterName)
@@ -436,7 +436,7 @@ namespace Calriza.MachineSetup
             }
             else
             {
-                NetworkInterface nic = TapDriver.AddTapAdapter();
+                NetworkInterface nic = global::MachineSetup.TapDriver.AddTapAdapter();
                 if (nic != null)
                     NetworkUtils.RenameNetworkInterface(nic, adapterName);
             }
@@ -910,7 +910,7 @@ namespace Calriza.MachineSetup
                 return true;
             }
 
-            if (!Dotnet40.IsFullVersionInstalled())
+            if (!global::MachineSetup.Dotnet40.IsFullVersionInstalled())
             {
                 _log.Error(".NET Framework 4.0 nije instaliran. OpenVpn servis nije zamijenjen.");
                 return false;

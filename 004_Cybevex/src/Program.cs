@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using ManyConsole;
-using MachineSetup;
 using Calriza.MachineSetup;
 using System.Reflection;
 using System.Data.Odbc;

@@ -116,6 +116,14 @@ namespace Cybevex
     }
 
     /// <summary>
+    /// Asks until the answer is not empty.
+    /// </summary>
+    public string AskQuestion(string question)
+    {
+      return AskQuestion(question, false);
+    }
+
+    /// <summary>
     /// When allowNulls is false, an empty answer asks again. When it is true, the empty answer is
     /// returned as read.
     /// </summary>
@@ -578,24 +586,24 @@ namespace Cybevex
     }
 
     /// <summary>
-    /// The bracket shows yes or no according to defaultValue, and Enter returns that value.
+    /// The bracket shows yes or no according to answerIfAccept, and Enter returns that value.
     /// </summary>
-    public bool AskYesNo(string question, char yes, char no, bool defaultValue)
+    public bool AskYesNo(string question, char yes, char no, bool answerIfAccept)
     {
-      Console.Write("{0} ({1}/{2})  [{3}]: ", question, yes, no, defaultValue ? yes : no);
+      Console.Write("{0} ({1}/{2})  [{3}]: ", question, yes, no, answerIfAccept ? yes : no);
 
       var key = Console.ReadKey(true);
 
       if (String.IsNullOrEmpty(key.KeyChar.ToString()))
       {
         Console.Write("\n");
-        return defaultValue;
+        return answerIfAccept;
       }
 
       if (key.KeyChar == '\r')
       {
         Console.Write("\n");
-        return defaultValue;
+        return answerIfAccept;
       }
 
       if (key.KeyChar.ToString().ToLower() != yes.ToString().ToLower() && !String.Equals(key.KeyChar.ToString(), no.ToString(), StringComparison.InvariantCultureIgnoreCase))
