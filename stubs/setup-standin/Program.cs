@@ -1,0 +1,63 @@
+// Stand-in for the products' setup programs. Copied under a product's setup file name and started
+// with that product's arguments, it leaves what that setup leaves and the code checks afterwards,
+// as the section of that file name in setups.ini beside it describes. "--as <section>" applies a
+// section by name (the run script lays the Windows base this way).
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Win32;
+
+namespace SetupStandin
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var self = new Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
+            var section = args.Length > 1 && args[0] == "--as" ? args[1] : Path.GetFileName(self);
+            var data = Path.Combine(Path.GetDirectoryName(self), "setups.ini");
+
+            var lines = File.ReadAllLines(data).Select(l => l.Trim())
+                .SkipWhile(l => !string.Equals(l, "[" + section + "]", StringComparison.OrdinalIgnoreCase)).Skip(1)
+                .TakeWhile(l => !l.StartsWith("["))
+                .Where(l => l.Length > 0 && !l.StartsWith(";"))
+                .ToList();
+            if (lines.Count == 0)
+            {
+                Console.Error.WriteLine("{0}: no section [{1}] in {2}", Path.GetFileName(self), section, data);
+                return 1603;
+            }
+
+            Console.WriteLine("{0} {1}", section, string.Join(" ", args));
+            foreach (var line in lines)
+            {
+                var key = line.Substring(0, line.IndexOf('=')).Trim();
+                var parts = Environment.ExpandEnvironmentVariables(line.Substring(line.IndexOf('=') + 1).Trim()).Split('|');
+                switch (key)
+                {
+                    case "uninstall":
+                        var entry = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + parts[0];
+                        Registry.SetValue(entry, "DisplayName", parts[1]);
+                        if (parts.Length > 2)
+                            Registry.SetValue(entry, "InstallLocation", parts[2]);
+                        break;
+                    case "value":
+                        var typed = parts[2].Split(new[] { ':' }, 2);
+                        if (typed[0] == "dword")
+                            Registry.SetValue(parts[0], parts[1], int.Parse(typed[1]), RegistryValueKind.DWord);
+                        else
+                            Registry.SetValue(parts[0], parts[1], typed[1]);
+                        break;
+                    case "file":
+                        var path = parts[0].Replace('\\', Path.DirectorySeparatorChar);
+                        if (Path.GetDirectoryName(path) != string.Empty)
+                            Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        File.WriteAllText(path, string.Empty);
+                        break;
+                }
+            }
+            return 0;
+        }
+    }
+}
