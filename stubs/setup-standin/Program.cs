@@ -1,11 +1,13 @@
 // Stand-in for the products' setup programs. Copied under a product's setup file name and started
 // with that product's arguments, it leaves what that setup leaves and the code checks afterwards,
 // as the section of that file name in setups.ini beside it describes. "--as <section>" applies a
-// section by name (the run script lays the Windows base this way).
+// section by name (the run script lays the Windows base this way). In an entry, {/NAME} stands for
+// the value of the argument /NAME=value or /NAME:value.
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace SetupStandin
@@ -19,9 +21,7 @@ namespace SetupStandin
             var data = Path.Combine(Path.GetDirectoryName(self), "setups.ini");
 
             var lines = File.ReadAllLines(data).Select(l => l.Trim())
-                .SkipWhile(l => !string.Equals(l, "[" + section + "]", StringComparison.OrdinalIgnoreCase)).Skip(1)
-                .TakeWhile(l => !l.StartsWith("["))
-                .Where(l => l.Length > 0 && !l.StartsWith(";"))
+                .SkipWhile(l => !string.Equals(l, "[" + section + "]", StringComparison.OrdinalIgnoreCase))
                 .ToList();
             if (lines.Count == 0)
             {
@@ -30,17 +30,20 @@ namespace SetupStandin
             }
 
             Console.WriteLine("{0} {1}", section, string.Join(" ", args));
-            foreach (var line in lines)
+            foreach (var line in lines.Skip(1).TakeWhile(l => !l.StartsWith("[")).Where(l => l.Length > 0 && !l.StartsWith(";")))
             {
                 var key = line.Substring(0, line.IndexOf('=')).Trim();
-                var parts = Environment.ExpandEnvironmentVariables(line.Substring(line.IndexOf('=') + 1).Trim()).Split('|');
+                var entry = Regex.Replace(line.Substring(line.IndexOf('=') + 1).Trim(), @"\{(/\w+)\}", m =>
+                    args.Where(a => a.StartsWith(m.Groups[1].Value + "=", StringComparison.OrdinalIgnoreCase) || a.StartsWith(m.Groups[1].Value + ":", StringComparison.OrdinalIgnoreCase))
+                        .Select(a => a.Substring(m.Groups[1].Value.Length + 1).Trim('"')).FirstOrDefault() ?? string.Empty);
+                var parts = Environment.ExpandEnvironmentVariables(entry).Split('|');
                 switch (key)
                 {
                     case "uninstall":
-                        var entry = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + parts[0];
-                        Registry.SetValue(entry, "DisplayName", parts[1]);
+                        var uninstallKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + parts[0];
+                        Registry.SetValue(uninstallKey, "DisplayName", parts[1]);
                         if (parts.Length > 2)
-                            Registry.SetValue(entry, "InstallLocation", parts[2]);
+                            Registry.SetValue(uninstallKey, "InstallLocation", parts[2]);
                         break;
                     case "value":
                         var typed = parts[2].Split(new[] { ':' }, 2);
@@ -50,10 +53,18 @@ namespace SetupStandin
                             Registry.SetValue(parts[0], parts[1], typed[1]);
                         break;
                     case "file":
+                    case "copy":
                         var path = parts[0].Replace('\\', Path.DirectorySeparatorChar);
                         if (Path.GetDirectoryName(path) != string.Empty)
                             Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        File.WriteAllText(path, string.Empty);
+                        if (key == "copy" && Path.GetFullPath(path) != self)
+                        {
+                            // The copy runs as a stand-in too, with this data beside it.
+                            File.Copy(self, path, true);
+                            File.Copy(data, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), "setups.ini"), true);
+                        }
+                        else
+                            File.WriteAllText(path, string.Empty);
                         break;
                 }
             }
