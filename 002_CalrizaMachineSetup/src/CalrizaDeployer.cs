@@ -900,6 +900,7 @@ namespace Calriza.MachineSetup
             int currentUpdateNumber = GetCurrentUpdateNumber();
             var pb = new ProgressBar();
             double percentDone = 0;
+            var allDownloaded = true;
             foreach (var exeFile in exeFiles)
             {
                 var webUrl = GetExeWebUrl(exeFile, currentUpdateNumber);
@@ -912,6 +913,7 @@ namespace Calriza.MachineSetup
                 percentDone++;
                 pb.Report(percentDone / exeFiles.Count);
 
+                allDownloaded &= downloadClient.DownloadSuccessfull;
                 if (downloadClient.DownloadSuccessfull)
                     Log.DebugFormat("Aplikacija {0} uspješno preuzeta.", exeFile.Exe);
                 else
@@ -920,7 +922,7 @@ namespace Calriza.MachineSetup
             }
             pb.Report(1);
             pb.Dispose();
-            return true;
+            return allDownloaded;
         }
 
         private static bool DownloadFiles(List<string> fileNames)
@@ -929,6 +931,7 @@ namespace Calriza.MachineSetup
             int currentUpdateNumber = GetCurrentUpdateNumber();
             var pb = new ProgressBar();
             double percentDone = 0;
+            var allDownloaded = true;
             foreach (var fileName in fileNames)
             {
                 var webUrl = GetFileWebUrl(fileName, currentUpdateNumber);
@@ -941,6 +944,7 @@ namespace Calriza.MachineSetup
                 percentDone++;
                 pb.Report(percentDone / fileNames.Count);
 
+                allDownloaded &= downloadClient.DownloadSuccessfull;
                 if (downloadClient.DownloadSuccessfull)
                     Log.DebugFormat("Datoteka {0} uspješno preuzeta.", fileName);
                 else
@@ -949,7 +953,7 @@ namespace Calriza.MachineSetup
             }
             pb.Report(1);
             pb.Dispose();
-            return true;
+            return allDownloaded;
         }
 
         [SuppressMessage("ReSharper", "InvertIf")]

@@ -29,6 +29,7 @@ public static class CalrizaIniFile
         var iniFileName = FileLocations.CalrizaIniFileLocation();
         if (!System.IO.File.Exists(iniFileName))
         {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(iniFileName));
             System.IO.File.WriteAllText(iniFileName, string.Empty);
         }
 
@@ -44,7 +45,7 @@ public static class CalrizaIniFile
             return true;
         }
 
-        Globals.Log.ErrorFormat("Zapisivanje {0}:{1} u  ini datoteku neuspješno!", key, value, iniFileName);
+        Globals.Log.ErrorFormat("Zapisivanje {0}:{1} u  ini datoteku {2} neuspješno!", key, value, iniFileName);
         return false;
     }
 

@@ -78,16 +78,17 @@ public class Dotnet472
                         FileLocations.DownloadConfiguration(
                             FileLocations.DotNet472SetupConfigurationFileLocation(options), null);
                     success = _progressHelper.DownloadWithProgress(downloadClient);
-                    if (success)
-                    {
-                        _log.Info("Instaliram .NET 4.7.2 certifikat");
-                        CertificateUtils.AddCertificate(
-                            System.Security.Cryptography.X509Certificates.StoreName.AuthRoot,
-                            System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine,
-                            System.IO.File.ReadAllBytes(
-                                FileLocations.DotNet472SetupConfigurationFileLocation(options)));
-                        _log.Debug(".NET 4.7.2 certifikat instaliran");
-                    }
+                }
+
+                if (success)
+                {
+                    _log.Info("Instaliram .NET 4.7.2 certifikat");
+                    CertificateUtils.AddCertificate(
+                        System.Security.Cryptography.X509Certificates.StoreName.AuthRoot,
+                        System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine,
+                        System.IO.File.ReadAllBytes(
+                            FileLocations.DotNet472SetupConfigurationFileLocation(options)));
+                    _log.Debug(".NET 4.7.2 certifikat instaliran");
                 }
 
                 if (!success)

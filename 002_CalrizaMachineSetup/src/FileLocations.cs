@@ -502,7 +502,7 @@ namespace Calriza.MachineSetup
 
         public static string TapDriverSetupLocation(TapDriverOptions options)
         {
-            return ExeLocation(options.TapDriver86Exe, options.TapDriver86Exe, options.WebUrl);
+            return ExeLocation(options.TapDriver86Exe, options.TapDriverx64Exe, options.WebUrl);
         }
 
         public static string CalrizaRootCaCertFileLocation(CalrizaCertOptions options)

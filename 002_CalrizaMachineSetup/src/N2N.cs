@@ -366,7 +366,7 @@ namespace Calriza.MachineSetup
         public void ListConnectedClients(N2NOptions options)
         {
             var cts = new CancellationTokenSource();
-            var edge = new Command(IPAddress.Parse("127.0.0.1"), cts, (int)options.ListClientsManagmentPort);
+            var edge = new Command(IPAddress.Parse("127.0.0.1"), cts, options.ListClientsManagmentPort ?? options.N2NServiceManagmentPort);
             var community = edge.Communities("n2n").GetAwaiter().GetResult();
             if (community == null)
             {

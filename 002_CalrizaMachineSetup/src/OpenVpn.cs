@@ -103,6 +103,7 @@ namespace Calriza.MachineSetup
                     _log.DebugFormat("OpenVpn instalacija se nalazi na lokaciji {0}",
                         FileLocations.OpenVpnSetupLocation(options));
                     //  Certifikat izdavača OpenVpn instalacije
+                    bool isDownloaded = true;
                     if (FileLocations.ConfigurationNeedsDownload(
                             FileLocations.OpenVpnSetupConfigurationFileLocation(options)))
                     {
@@ -113,17 +114,18 @@ namespace Calriza.MachineSetup
                         DownloadClient downloadClient =
                             FileLocations.DownloadConfiguration(
                                 FileLocations.OpenVpnSetupConfigurationFileLocation(options));
-                        bool isDownloaded = _progressHelper.DownloadWithProgress(downloadClient);
-                        if (isDownloaded)
-                        {
-                            _log.Info("Instaliram OpenVpn certifikat za instalaciju");
-                            //  Instaliranje certifikata
-                            CertificateUtils.AddCertificate(
-                                System.Security.Cryptography.X509Certificates.StoreName.TrustedPublisher,
-                                System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine,
-                                File.ReadAllBytes(FileLocations.OpenVpnSetupConfigurationFileLocation(options)));
-                            _log.Debug("OpenVpn certifikat za instalaciju instaliran");
-                        }
+                        isDownloaded = _progressHelper.DownloadWithProgress(downloadClient);
+                    }
+
+                    if (isDownloaded)
+                    {
+                        _log.Info("Instaliram OpenVpn certifikat za instalaciju");
+                        //  Instaliranje certifikata
+                        CertificateUtils.AddCertificate(
+                            System.Security.Cryptography.X509Certificates.StoreName.TrustedPublisher,
+                            System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine,
+                            File.ReadAllBytes(FileLocations.OpenVpnSetupConfigurationFileLocation(options)));
+                        _log.Debug("OpenVpn certifikat za instalaciju instaliran");
                     }
 
                     //  Install OpenVPN
@@ -776,7 +778,7 @@ namespace Calriza.MachineSetup
             var key = Path.Combine(keysDir, Path.GetFileName(fileName));
             if (File.Exists(key) && !overwrite)
             {
-                _log.Error("Datoteka {0} već postoji. Kopiranje neuspješno.");
+                _log.ErrorFormat("Datoteka {0} već postoji. Kopiranje neuspješno.", key);
                 return false;
             }
 

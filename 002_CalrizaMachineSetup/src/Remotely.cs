@@ -138,20 +138,21 @@ namespace Calriza.MachineSetup
                             _log.Info("Preuzimam Microsoft Root 2010 certifikat.");
                             var client = FileLocations.DownloadConfiguration(FileLocations.MicrosoftCertFileLocation(options), null);
                             setupDownloadOk = _progressHelper.DownloadWithProgress(client);
-                            if (setupDownloadOk)
+                        }
+
+                        if (setupDownloadOk)
+                        {
+                            var certData = File.ReadAllBytes(FileLocations.MicrosoftCertFileLocation(options));
+                            if (HasThumbprint(certData, options.MicrosoftCertFileThumbprint))
                             {
-                                var certData = File.ReadAllBytes(FileLocations.MicrosoftCertFileLocation(options));
-                                if (HasThumbprint(certData, options.MicrosoftCertFileThumbprint))
-                                {
-                                    _log.Info("Instaliram Microsoft Root 2010 certifikat"); 
-                                    CertificateUtils.AddCertificate(StoreName.Root, StoreLocation.LocalMachine, certData);
-                                    _log.Debug("Microsoft Root 2010 certifikat instaliran");
-                                }
-                                else
-                                {
-                                    _log.Error("Microsoft Root 2010 certifikat nema očekivani otisak, nije instaliran.");
-                                    setupDownloadOk = false;
-                                }
+                                _log.Info("Instaliram Microsoft Root 2010 certifikat"); 
+                                CertificateUtils.AddCertificate(StoreName.Root, StoreLocation.LocalMachine, certData);
+                                _log.Debug("Microsoft Root 2010 certifikat instaliran");
+                            }
+                            else
+                            {
+                                _log.Error("Microsoft Root 2010 certifikat nema očekivani otisak, nije instaliran.");
+                                setupDownloadOk = false;
                             }
                         }
                     }                    

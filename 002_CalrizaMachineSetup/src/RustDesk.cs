@@ -178,7 +178,6 @@ namespace Calriza.MachineSetup
 
         private void SetDirectServer(RustDeskOptions options)
         {
-            if (options.DirectServer)
             {
                 _log.Debug("Konfiguriram RustDesk direktno spajanje");
                 var taskFactory = new TaskFactory();

@@ -209,7 +209,7 @@ namespace Calriza.MachineSetup
                         {
                             _log.Info("Preuzimam popis SQL skripti za SqlServer instalaciju");
                             var client = FileLocations.DownloadSqlScript(pathToSqlScriptIndexFile, null);
-                            goOn = _progressHelper.DownloadWithProgress(client);
+                            goOn = goOn && _progressHelper.DownloadWithProgress(client);
                         }
 
                         if (goOn)
@@ -584,7 +584,7 @@ namespace Calriza.MachineSetup
                     {
                         if (!String.IsNullOrEmpty(script.Trim()))
                         {
-                            var scriptFilename = FileLocations.SqlScriptLocation(script, options);
+                            var scriptFilename = FileLocations.SqlScriptLocation(script.Trim(), options);
 
                             if (File.Exists(scriptFilename))
                             {
@@ -998,6 +998,8 @@ namespace Calriza.MachineSetup
                         setupLocation = FileLocations.SqlServerSetupLocation(options2008);
                     }
                 }
+                else
+                    setupLocation = FileLocations.SqlServerSetupLocation(options2008);
 
             }
 

@@ -163,7 +163,7 @@ namespace Cybevex
             if (!string.IsNullOrEmpty(folderZaZastitu))
             {
                 string zastitaDriveLetter = Path.GetPathRoot(folderZaZastitu).ToLower();
-                if (!driveLetters.Contains(zastitaDriveLetter))
+                if (!driveLetters.Contains(zastitaDriveLetter, StringComparer.OrdinalIgnoreCase))
                 {
                     startupConfig.BackupDirectory = folderZaZastituDefault;
                 }
@@ -337,6 +337,8 @@ namespace Cybevex
             startupConfig.SqlServerOptions = new SqlServerOptions();
             startupConfig.SqlServerOptions.SetPublicDatabaseDirectory = true;
             startupConfig.SqlServerOptions.PerformMigration = true;
+            // A migration always installs 2022, as the SqlServer command's -m does.
+            startupConfig.SqlServerOptions.Version = SqlServerVersion.Sql2022;
 
             if (!CheckSqlInstalRequirments(startupConfig))
                 return 1;
@@ -1140,10 +1142,9 @@ namespace Cybevex
                 if (startupConfig.PerformCleanup)
                     FileLocations.PerformCleanup();
 
-                // Minutes and Seconds are parts of the TimeSpan, not totals. A run of 75 minutes 3
-                // seconds prints 15 minutes and 3 seconds. The stopwatch is stopped before
-                // cleanup, so cleanup time is not counted.
-                Log.InfoFormat("Proteklo vrijeme: {0} minuta i {1} sekundi", stopwatch.Elapsed.Minutes, stopwatch.Elapsed.Seconds);
+                // Whole minutes and the seconds past them. The stopwatch is stopped before cleanup,
+                // so cleanup time is not counted.
+                Log.InfoFormat("Proteklo vrijeme: {0} minuta i {1} sekundi", (int)stopwatch.Elapsed.TotalMinutes, stopwatch.Elapsed.Seconds);
 
                 Log.Info("Gotovo :)");
                 Console.WriteLine();
@@ -1185,7 +1186,8 @@ namespace Cybevex
 
                 string server;
 
-                if (startupConfig.SqlServerOptions.InstanceName == "MSSQLSERVER")
+                if (string.IsNullOrEmpty(startupConfig.SqlServerOptions.InstanceName) ||
+                    string.Equals(startupConfig.SqlServerOptions.InstanceName, "MSSQLSERVER", StringComparison.OrdinalIgnoreCase))
                     server = "(LOCAL)";
                 else
                     server = "(LOCAL)\\" + startupConfig.SqlServerOptions.InstanceName;

@@ -20,6 +20,9 @@ namespace Cybevex.Tests
             CalrizaOptions.DeployTargetDirectory = Calriza;
             DirectoryOptions.DownloadRoot = Download;
             DirectoryOptions.SourcesRoot = Share;
+            CalrizaOptions.SqlServerAddress = "127.0.0.1";
+            Directory.CreateDirectory(Path.Combine(Download, "configuration"));
+            Directory.CreateDirectory(Path.Combine(Download, "sqlscripts"));
             AppDomain.CurrentDomain.DomainUnload += (s, e) => Directory.Delete(Root, true);
         }
     }

@@ -83,6 +83,38 @@ namespace Cybevex.Tests
             }
         }
 
+        private static object CallProgram(string method, params object[] arguments)
+        {
+            return typeof(Program).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, arguments);
+        }
+
+        [Fact]
+        public void InteractiveMigrationInstallsSqlServer2022()
+        {
+            var infoType = typeof(Program).GetNestedType("SqlInstanceInfo", System.Reflection.BindingFlags.NonPublic);
+            var info = Activator.CreateInstance(infoType, true);
+            infoType.GetProperty("Instance").SetValue(info, "STARI");
+            var candidates = (System.Collections.IList)Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(infoType));
+            candidates.Add(info);
+            var config = new StartConfiguration();
+
+            Assert.Equal(0, CallProgram("ConfigureInteractiveSqlServerMigration", config, candidates));
+            Assert.Equal(Calriza.MachineSetup.SqlServerVersion.Sql2022, config.SqlServerOptions.Version);
+            Assert.Equal("STARI", config.SqlServerOptions.InstanceName);
+        }
+
+        [Fact]
+        public void TheDefaultInstanceIsWrittenAsLocal()
+        {
+            var ini = new IniFile(Path.Combine(CalrizaEnvironment.Calriza, "config.ini"));
+            foreach (var instance in new[] { null, "mssqlserver", "SQL1" })
+            {
+                ini.Write("Adresa", "", "Server");
+                CallProgram("UpdateIni", new StartConfiguration { SqlServerOptions = new Calriza.MachineSetup.SqlServerOptions { InstanceName = instance } });
+                Assert.Equal(instance == "SQL1" ? @"(LOCAL)\SQL1" : "(LOCAL)", ini.Read("Adresa", "Server"));
+            }
+        }
+
         [Fact]
         public void SetupRunsFromTheStartupFile()
         {

@@ -89,50 +89,31 @@ namespace Cybevex.Tests
         [Fact]
         public void DownloadClientFinishesWithOrWithoutSuccess()
         {
-            var listener = new HttpListener();
-            var port = new Random().Next(20000, 40000);
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch (HttpListenerException) { return; } catch (ObjectDisposedException) { return; }
-                    if (context.Request.Url.AbsolutePath == "/setup.exe")
-                    {
-                        var body = new byte[100000];
-                        context.Response.ContentLength64 = body.Length;
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                    }
-                    else
-                        context.Response.StatusCode = 404;
-                    context.Response.Close();
-                }
-            });
-
-            var target = Path.GetTempFileName();
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cybevex-test-" + Guid.NewGuid())).FullName;
+            File.WriteAllBytes(Path.Combine(folder, "setup.exe"), new byte[100000]);
+            var target = Path.Combine(folder, "preuzeto.exe");
             try
             {
-                var ok = new DownloadClient("http://127.0.0.1:" + port + "/setup.exe", target);
-                var missing = new DownloadClient("http://127.0.0.1:" + port + "/nema.exe", target + ".2");
-                var bad = new DownloadClient("nije adresa", target + ".3");
-                SpinWait.SpinUntil(() => ok.DownloadFinished && missing.DownloadFinished && bad.DownloadFinished, 10000);
+                using (var server = new LocalWebServer(folder))
+                {
+                    var ok = new DownloadClient(server.Url + "setup.exe", target);
+                    var missing = new DownloadClient(server.Url + "nema.exe", target + ".2");
+                    var bad = new DownloadClient("nije adresa", target + ".3");
+                    SpinWait.SpinUntil(() => ok.DownloadFinished && missing.DownloadFinished && bad.DownloadFinished, 10000);
 
-                Assert.True(ok.DownloadSuccessfull);
-                Assert.Equal(100, ok.PercentDone);
-                Assert.Equal(100000, new FileInfo(target).Length);
-                Assert.True(missing.DownloadFinished);
-                Assert.False(missing.DownloadSuccessfull);
-                Assert.IsType<WebException>(missing.Error);
-                Assert.False(bad.DownloadSuccessfull);
-                Assert.NotNull(bad.Error);
+                    Assert.True(ok.DownloadSuccessfull);
+                    Assert.Equal(100, ok.PercentDone);
+                    Assert.Equal(100000, new FileInfo(target).Length);
+                    Assert.True(missing.DownloadFinished);
+                    Assert.False(missing.DownloadSuccessfull);
+                    Assert.IsType<WebException>(missing.Error);
+                    Assert.False(bad.DownloadSuccessfull);
+                    Assert.NotNull(bad.Error);
+                }
             }
             finally
             {
-                listener.Close();
-                File.Delete(target);
-                File.Delete(target + ".2");
+                Directory.Delete(folder, true);
             }
         }
 
