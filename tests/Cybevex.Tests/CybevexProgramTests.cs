@@ -58,7 +58,7 @@ namespace Cybevex.Tests
         {
             Assert.Equal(1, Run("RustDesk", "-i", "012345678").Item1);
             Assert.Equal(1, Run("RustDesk", "-i", "012345678G", "-s", "true").Item1);
-            Assert.Equal(1, Run("TeamViewer").Item1);
+            Assert.Equal(1, Run("TeamViewer", "-p=").Item1);
             Assert.Equal(1, Run("TeamViewer", "-p=kratk").Item1);
         }
 
