@@ -13,7 +13,8 @@ namespace MachineSetup.Utils
 
         protected override void Write(Level level, string text)
         {
-            _summary.AppendFormat("{0}: {1}", level.DisplayName, text).AppendLine();
+            lock (_summary)
+                _summary.AppendFormat("{0}: {1}", level.DisplayName, text).AppendLine();
         }
 
         public string GetSummary()
