@@ -1,6 +1,7 @@
 // Starts the n2n edge management-port stand-in (ManagementPort.cs):
-//   n2n-edge -t <management port> -c <community> [-k <management password>] [-l <supernode host:port>]
-//            [--peer <ip4/len>,<mac>,<host:port>,<description>]...
+//   n2n-edge -t <management port> -c <community> [-k <community key>] [-l <supernode host:port>]
+//            [--management-password <password>] [--peer <ip4/len>,<mac>,<host:port>,<description>]...
+// The community key is taken and not used: no traffic passes here.
 // It runs until a "w stop" request arrives.
 using System;
 
@@ -22,7 +23,7 @@ namespace N2nEdge
                     switch (args[i])
                     {
                         case "-c": edge.Community = value; break;
-                        case "-k": edge.Password = value; break;
+                        case "--management-password": edge.Password = value; break;
                         case "-l": edge.SupernodeAddress = value; break;
                         case "--peer":
                             var p = value.Split(',');

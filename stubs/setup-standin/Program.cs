@@ -2,7 +2,8 @@
 // with that product's arguments, it leaves what that setup leaves and the code checks afterwards,
 // as the section of that file name in setups.ini beside it describes. "--as <section>" applies a
 // section by name (the run script lays the Windows base this way). In an entry, {/NAME} stands for
-// the value of the argument /NAME=value or /NAME:value.
+// the value of the argument /NAME=value or /NAME:value. Where the code copies the stand-in on its own
+// (nssm), no setups.ini lies beside it: the file SETUPS_INI names is read then.
 using System;
 using System.IO;
 using System.Linq;
@@ -19,6 +20,7 @@ namespace SetupStandin
             var self = new Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
             var section = args.Length > 1 && args[0] == "--as" ? args[1] : Path.GetFileName(self);
             var data = Path.Combine(Path.GetDirectoryName(self), "setups.ini");
+            if (!File.Exists(data)) data = Environment.GetEnvironmentVariable("SETUPS_INI") ?? data;
 
             var lines = File.ReadAllLines(data).Select(l => l.Trim())
                 .SkipWhile(l => !string.Equals(l, "[" + section + "]", StringComparison.OrdinalIgnoreCase))
@@ -36,7 +38,8 @@ namespace SetupStandin
                 var entry = Regex.Replace(line.Substring(line.IndexOf('=') + 1).Trim(), @"\{(/\w+)\}", m =>
                     args.Where(a => a.StartsWith(m.Groups[1].Value + "=", StringComparison.OrdinalIgnoreCase) || a.StartsWith(m.Groups[1].Value + ":", StringComparison.OrdinalIgnoreCase))
                         .Select(a => a.Substring(m.Groups[1].Value.Length + 1).Trim('"')).FirstOrDefault() ?? string.Empty);
-                var parts = Environment.ExpandEnvironmentVariables(entry).Split('|');
+                // SQL Server names the default instance's service MSSQLSERVER, a named one's MSSQL$<name>.
+                var parts = Environment.ExpandEnvironmentVariables(entry).Replace("MSSQL$MSSQLSERVER", "MSSQLSERVER").Split('|');
                 switch (key)
                 {
                     case "uninstall":
@@ -57,14 +60,14 @@ namespace SetupStandin
                         var path = parts[0].Replace('\\', Path.DirectorySeparatorChar);
                         if (Path.GetDirectoryName(path) != string.Empty)
                             Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        if (key == "copy" && Path.GetFullPath(path) != self)
+                        if (key == "file")
+                            File.WriteAllText(path, string.Empty);
+                        else if (Path.GetFullPath(path) != self)
                         {
                             // The copy runs as a stand-in too, with this data beside it.
                             File.Copy(self, path, true);
                             File.Copy(data, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), "setups.ini"), true);
                         }
-                        else
-                            File.WriteAllText(path, string.Empty);
                         break;
                 }
             }
