@@ -10,9 +10,9 @@ namespace Calriza.MachineSetup
         /// </summary>
         public DotNet35Options()
         {
-            Dotnet35Exe = "microsoft-windows-netfx3-system35-update-onlineupdateagent.exe";
-            WebUrl = @"http://setup-server.example/files/exe";
-            SetupCommandLineParameters = "/quiet /q /norestart";
+            Dotnet35Exe = "dotnetfx35.exe"; // default exe-a koji instalira dotNet 3.5 se treba nalaziti na weburlu
+            WebUrl = "http://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
+            SetupCommandLineParameters = "/q /norestart"; // defaultni parametri koji se predaju setup exe-u
         }
 
         /// <summary>

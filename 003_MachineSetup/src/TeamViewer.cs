@@ -88,7 +88,8 @@ namespace MachineSetup {
         /// </summary>
         public long GetTeamViewerId() {
             var clientId = ReadSetting("ClientID");
-            return clientId == null ? 0L : Convert.ToInt64(clientId);
+            // The DWORD reads back as a signed int: an ID above int.MaxValue is its unsigned value.
+            return clientId == null ? 0L : clientId is int dword ? (uint)dword : Convert.ToInt64(clientId);
         }
     }
 }

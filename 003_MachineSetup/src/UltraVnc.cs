@@ -64,7 +64,8 @@ namespace MachineSetup {
         public bool SetPortNumber(int port) { return SetValue(Admin, "PortNumber", port.ToString()); }
 
         /// <summary>
-        /// The VNC password (up to 8 characters), stored DES-encrypted as UltraVNC does.
+        /// The VNC password (up to 8 characters), stored DES-encrypted as UltraVNC does: a Windows
+        /// profile struct, the 8 bytes and their checksum (their sum, mod 256).
         /// </summary>
         public bool SetPassword(string password) {
             var plain = new byte[8];
@@ -74,7 +75,7 @@ namespace MachineSetup {
                 des.Padding = PaddingMode.None;
                 des.Key = VncPasswordKey;
                 var encrypted = des.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length);
-                return SetValue("ultravnc", "passwd", BitConverter.ToString(encrypted).Replace("-", string.Empty) + "00");
+                return SetValue("ultravnc", "passwd", BitConverter.ToString(encrypted).Replace("-", string.Empty) + (encrypted.Sum(b => b) % 256).ToString("X2"));
             }
         }
     }

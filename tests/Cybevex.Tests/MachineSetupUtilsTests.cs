@@ -107,6 +107,7 @@ namespace Cybevex.Tests
                     Assert.True(missing.DownloadFinished);
                     Assert.False(missing.DownloadSuccessfull);
                     Assert.IsType<WebException>(missing.Error);
+                    Assert.False(File.Exists(target + ".2"));
                     Assert.False(bad.DownloadSuccessfull);
                     Assert.NotNull(bad.Error);
                 }

@@ -86,9 +86,9 @@ namespace Cybevex.Tests
             Assert.Equal(0L, teamViewer.GetTeamViewerId());
             Assert.Null(teamViewer.GetExecutablePath());
 
-            Registry.SetValue(TeamViewerKey, "ClientID", 123456789, RegistryValueKind.DWord);
+            Registry.SetValue(TeamViewerKey, "ClientID", unchecked((int)3000000000), RegistryValueKind.DWord);
             Registry.SetValue(TeamViewerKey, "InstallationDirectory", _folder);
-            Assert.Equal(123456789L, teamViewer.GetTeamViewerId());
+            Assert.Equal(3000000000L, teamViewer.GetTeamViewerId());
             Assert.Null(teamViewer.GetExecutablePath());
 
             File.WriteAllText(Path.Combine(_folder, "TeamViewer.exe"), "");
@@ -116,8 +116,13 @@ namespace Cybevex.Tests
             var ini = new IniFile(Path.Combine(_folder, "ultravnc.ini"));
             Assert.Equal(new[] { "1", "0", "0", "5901", "1", "1", "0" },
                 new[] { "AllowLoopback", "FileTransferEnabled", "AutoPortSelect", "PortNumber", "InputsEnabled", "RemoveAero", "RemoveWallpaper" }.Select(k => ini.Read(k, "admin")));
-            Assert.Matches("^[0-9A-F]{16}00$", ini.Read("passwd", "ultravnc"));
-            Assert.NotEqual(ini.Read("passwd", "ultravnc"), (vnc.SetPassword("druga") ? ini.Read("passwd", "ultravnc") : null));
+            // The DES bytes, then their checksum: their sum, mod 256.
+            var passwd = ini.Read("passwd", "ultravnc");
+            var bytes = Enumerable.Range(0, 9).Select(i => Convert.ToInt32(passwd.Substring(2 * i, 2), 16)).ToList();
+            Assert.Equal(18, passwd.Length);
+            Assert.Equal(bytes.Take(8).Sum() % 256, bytes[8]);
+            Assert.True(vnc.SetPassword("druga"));
+            Assert.NotEqual(passwd, ini.Read("passwd", "ultravnc"));
         }
     }
 }

@@ -29,6 +29,7 @@ namespace Cybevex.Tests
             console.SetDebugEnabled(false);
             summary.SetDebugEnabled(false);
             summary.SetInfoEnabled(false);
+            var before = log.GetSummary().Length;
 
             var printed = Console(() =>
             {
@@ -39,7 +40,7 @@ namespace Cybevex.Tests
             });
 
             Assert.Equal(new[] { "i1", "w1", "e1 (uzrok)" }, printed.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
-            Assert.Equal("WARN: w1" + Environment.NewLine + "ERROR: e1 (uzrok)" + Environment.NewLine, log.GetSummary());
+            Assert.Equal("WARN: w1" + Environment.NewLine + "ERROR: e1 (uzrok)" + Environment.NewLine, log.GetSummary().Substring(before));
 
             log.SetWarnEnabled(false);
             log.SetErrorEnabled(false);
@@ -50,12 +51,10 @@ namespace Cybevex.Tests
         }
 
         [Fact]
-        public void NothingLoggedGivesAnEmptySummary()
+        public void TheRunHasOneSummaryForEveryAssembly()
         {
-            var log = new TripleLogger(LogManager.GetLogger("empty"), new ConsoleLog(), new SummaryLog());
-            log.SetDebugEnabled(false);
-            Console(() => log.Debug("skriveno"));
-            Assert.Equal("", log.GetSummary());
+            Console(() => Calriza.MachineSetup.Globals.Log.Warn("Calriza aplikacije nemaju X.exe"));
+            Assert.EndsWith("WARN: Calriza aplikacije nemaju X.exe" + Environment.NewLine, Globals.Log.GetSummary());
         }
     }
 }

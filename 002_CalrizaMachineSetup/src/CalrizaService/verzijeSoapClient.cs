@@ -1,7 +1,7 @@
 namespace Calriza.MachineSetup.CalrizaService {
 
     /// <summary>
-    /// Client of the verzije.asmx deploy web service: one forwarder a contract operation.
+    /// Client of the verzije.asmx deploy web service: one forwarder per contract operation.
     /// </summary>
     public partial class verzijeSoapClient : System.ServiceModel.ClientBase<verzijeSoap>, verzijeSoap {
 

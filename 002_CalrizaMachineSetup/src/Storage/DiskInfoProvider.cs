@@ -8,12 +8,10 @@ namespace Calriza.MachineSetup.Storage
 {
     public class DiskDriveData
     {
-        public string DeviceId { get; set; }
     }
 
     public class LogicalDiskData
     {
-        public string DeviceId { get; set; }
     }
 
     /// <summary>
@@ -38,12 +36,12 @@ namespace Calriza.MachineSetup.Storage
 
         public IEnumerable<DiskDriveData> GetPhysicalDisks()
         {
-            return Query("SELECT DeviceID FROM Win32_DiskDrive").Select(x => new DiskDriveData { DeviceId = (string)x["DeviceID"] }).ToList();
+            return Query("SELECT DeviceID FROM Win32_DiskDrive").Select(x => new DiskDriveData()).ToList();
         }
 
         public IEnumerable<LogicalDiskData> GetLogicalDisks()
         {
-            return Query("SELECT DeviceID FROM Win32_LogicalDisk").Select(x => new LogicalDiskData { DeviceId = (string)x["DeviceID"] }).ToList();
+            return Query("SELECT DeviceID FROM Win32_LogicalDisk").Select(x => new LogicalDiskData()).ToList();
         }
 
         /// <summary>

@@ -8,9 +8,6 @@ namespace MachineSetup.Utils
     {
         public CurrentControlAdapterClass(string registryKey)
         {
-            RegistryKey = registryKey;
         }
-
-        public string RegistryKey { get; private set; }
     }
 }

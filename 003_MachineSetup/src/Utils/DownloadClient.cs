@@ -1,12 +1,13 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Net;
 
 namespace MachineSetup.Utils
 {
     /// <summary>
     /// Downloads an http or UNC address to a file; starts in the constructor and sets
-    /// DownloadFinished when done, whatever the outcome.
+    /// DownloadFinished when done, whatever the outcome. A failed download leaves no file.
     /// </summary>
     public class DownloadClient : IDownloadClient
     {
@@ -42,6 +43,7 @@ namespace MachineSetup.Utils
             DownloadSuccessfull = e.Error == null && !e.Cancelled;
             if (DownloadSuccessfull) PercentDone = 100;
             _client.Dispose();
+            if (!DownloadSuccessfull && File.Exists(FileName)) File.Delete(FileName);
             DownloadFinished = true;
         }
     }

@@ -36,7 +36,8 @@ namespace MachineSetup.Utils
             if (workingDirectory != null)
                 startInfo.WorkingDirectory = workingDirectory;
 
-            Log.DebugFormat("Pokrećem {0} {1}", fileName, arguments);
+            // The arguments may hold a password: they are not logged.
+            Log.DebugFormat("Starting {0}", fileName);
             return Process.Start(startInfo);
         }
 
@@ -259,7 +260,7 @@ namespace MachineSetup.Utils
         {
             var everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount)).Value;
             if (RunTool("net", string.Format("share \"{0}\"=\"{1}\" /GRANT:\"{2}\",FULL /REMARK:\"{3}\"", name, path.TrimEnd('\\'), everyone, description), out var output) != 0)
-                throw new InvalidOperationException(string.Format("Dijeljenje {0} kao {1} nije uspjelo. {2}", path, name, output));
+                throw new InvalidOperationException(string.Format("Sharing {0} as {1} failed. {2}", path, name, output));
         }
     }
 }

@@ -79,7 +79,7 @@ namespace MachineSetup.Utils
                 }
                 catch (Exception ex) when (ex is InvalidOperationException || ex is Win32Exception || ex is System.ServiceProcess.TimeoutException)
                 {
-                    Log.ErrorFormat("Servis {0} nije prešao u stanje {1}: {2}", serviceName, wanted, ex.Message);
+                    Log.ErrorFormat("Service {0} did not reach the status {1}: {2}", serviceName, wanted, ex.Message);
                     return false;
                 }
             }

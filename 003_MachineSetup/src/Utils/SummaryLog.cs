@@ -5,11 +5,13 @@ using log4net.Core;
 namespace MachineSetup.Utils
 {
     /// <summary>
-    /// Keeps the log messages of a run, one line each, for the summary printed at its end.
+    /// Keeps the log messages of a run, one line each, for the summary printed at its end. The
+    /// SummaryLog of every assembly's Globals writes to the one summary of the run, each after its
+    /// own level switches.
     /// </summary>
     public class SummaryLog : LevelLog
     {
-        private readonly StringBuilder _summary = new StringBuilder();
+        private static readonly StringBuilder _summary = new StringBuilder();
 
         protected override void Write(Level level, string text)
         {
