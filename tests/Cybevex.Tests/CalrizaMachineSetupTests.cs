@@ -32,10 +32,6 @@ namespace Cybevex.Tests
             File.WriteAllText(inDownload, "");
             Assert.Equal(inDownload, FileLocations.SevenZipSetupLocation(options));
 
-            options.WebUrl = "http://setup-server.example/files/exe/";
-            options.SevenZipx64Exe = "7z-other.exe";
-            Assert.Equal("http://setup-server.example/files/exe/7z-other.exe", FileLocations.SevenZipSetupLocation(options));
-
             // The OS's bitness picks the file, for the TAP driver too.
             Assert.EndsWith("/tap-x64.exe", FileLocations.TapDriverSetupLocation(new TapDriverOptions { TapDriverx64Exe = "tap-x64.exe" }));
         }

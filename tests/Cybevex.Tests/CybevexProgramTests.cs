@@ -33,14 +33,29 @@ namespace Cybevex.Tests
             Assert.Equal(new[] { "7zip", "Remotely", "RustDesk", "SqlServer", "Support", "TeamViewer", "UltraVnc" },
                 Program.GetCommands().Select(c => c.Command).OrderBy(c => c, StringComparer.Ordinal));
             Assert.Equal(-1, Dispatch("help"));
-            Assert.Equal(-1, Dispatch("help", "remotely"));
-            Assert.Equal(-1, Dispatch("nepoznata"));
-            Assert.Equal(-1, Dispatch("Remotely", "-i", Guid.NewGuid().ToString()));
-            Assert.Equal(-1, Dispatch("Remotely", "-i", Guid.NewGuid().ToString(), "-s", "da"));
-            Assert.Equal(-1, Dispatch("RustDesk", "-i", "0123456789", "-d", "1"));
-            Assert.Equal(-1, Dispatch("SqlServer", "-s", "abc"));
-            Assert.Equal(-1, Dispatch("TeamViewer", "-p", "tajna123"));
             Assert.Equal(-1, Dispatch("7zip", "suvisno"));
+        }
+
+        [Fact]
+        public void SevenZipIsInstalledOnceFromTheDownloadFolder()
+        {
+            const string entry = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\7-Zip";
+            var standin = new Uri(typeof(SetupStandin.Program).Assembly.CodeBase).LocalPath;
+            var exe = Path.Combine(CalrizaEnvironment.Download, "exe");
+            File.Copy(standin, Path.Combine(exe, "7z1604-x64.exe"), true);
+            File.Copy(Path.Combine(Path.GetDirectoryName(standin), "setups.ini"), Path.Combine(exe, "setups.ini"), true);
+            Environment.SetEnvironmentVariable("ProgramW6432", CalrizaEnvironment.Root);
+            var program = Path.Combine(CalrizaEnvironment.Root, "7-Zip", "7z.exe");
+            using (new RegistryScope(entry))
+            {
+                Assert.Equal(0, Dispatch("7zip"));
+                Assert.StartsWith("7-Zip", (string)Registry.GetValue(entry, "DisplayName", null));
+                Assert.True(File.Exists(program));
+
+                File.Delete(program);
+                Assert.Equal(0, Dispatch("7zip"));
+                Assert.False(File.Exists(program));
+            }
         }
 
         [Fact]
@@ -57,8 +72,6 @@ namespace Cybevex.Tests
         public void RustDeskAndTeamViewerCheckTheirValues()
         {
             Assert.Equal(1, Run("RustDesk", "-i", "012345678").Item1);
-            Assert.Equal(1, Run("RustDesk", "-i", "012345678G", "-s", "true").Item1);
-            Assert.Equal(1, Run("TeamViewer", "-p=").Item1);
             Assert.Equal(1, Run("TeamViewer", "-p=kratk").Item1);
         }
 

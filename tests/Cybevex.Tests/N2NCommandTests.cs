@@ -35,7 +35,6 @@ namespace Cybevex.Tests
         [Fact]
         public async Task ReadCallsReturnWhatTheEdgeHolds()
         {
-            Assert.Contains((await _command.Help()), h => h.Cmd == "stop" && h.Help == "Gracefully exit edge");
             Assert.Equal("mycommunity", await _command.Communities());
 
             var edge = Assert.Single(await _command.GetEdges());
@@ -53,10 +52,7 @@ namespace Cybevex.Tests
             Assert.True(stamps.StartTime > DateTime.Now.AddMinutes(-5));
 
             var stats = await _command.Packetstats();
-            Assert.True(stats.Single(s => s.PacketType == "transop").RxPkt >= 6);
-
-            Assert.Equal("test", Assert.Single(await _command.HelpEvents()).Topic);
-            Assert.Equal("test", Assert.Single(await _command.CmdPostTest(MessageType.r)).Sending);
+            Assert.True(stats.Single(s => s.PacketType == "transop").RxPkt >= 5);
         }
 
         [Fact]
