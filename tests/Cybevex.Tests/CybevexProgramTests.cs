@@ -46,15 +46,22 @@ namespace Cybevex.Tests
             File.Copy(Path.Combine(Path.GetDirectoryName(standin), "setups.ini"), Path.Combine(exe, "setups.ini"), true);
             Environment.SetEnvironmentVariable("ProgramW6432", CalrizaEnvironment.Root);
             var program = Path.Combine(CalrizaEnvironment.Root, "7-Zip", "7z.exe");
-            using (new RegistryScope(entry))
+            try
             {
-                Assert.Equal(0, Dispatch("7zip"));
-                Assert.StartsWith("7-Zip", (string)Registry.GetValue(entry, "DisplayName", null));
-                Assert.True(File.Exists(program));
+                using (new RegistryScope(entry))
+                {
+                    Assert.Equal(0, Dispatch("7zip"));
+                    Assert.StartsWith("7-Zip", (string)Registry.GetValue(entry, "DisplayName", null));
+                    Assert.True(File.Exists(program));
 
-                File.Delete(program);
-                Assert.Equal(0, Dispatch("7zip"));
-                Assert.False(File.Exists(program));
+                    File.Delete(program);
+                    Assert.Equal(0, Dispatch("7zip"));
+                    Assert.False(File.Exists(program));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ProgramW6432", null);
             }
         }
 
