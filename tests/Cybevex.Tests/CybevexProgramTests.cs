@@ -83,6 +83,17 @@ namespace Cybevex.Tests
         }
 
         [Fact]
+        public void SupportWritesTheMachineCodeAndReportsAFailedInstall()
+        {
+            var ini = new IniFile(Path.Combine(CalrizaEnvironment.Calriza, "config.ini"));
+            var (result, errors) = Run("Support", "-s", "42");
+            Assert.Equal(1, result);
+            Assert.Contains("Instalacija Calriza support servisa nije uspjela.", errors);
+            Assert.Equal("42", ini.Read("SifraStroja", "Calriza"));
+            Assert.False(File.Exists(Path.Combine(CalrizaEnvironment.Calriza, "Calriza.Sys.SupportStarter.exe")));
+        }
+
+        [Fact]
         public void SqlServerMigrationNeedsAnInstalled2008R2Instance()
         {
             const string sql = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Microsoft SQL Server";
