@@ -51,7 +51,6 @@ namespace System.ServiceProcess
 
         public void Start()
         {
-            CheckInstalled();
             if (Status != ServiceControllerStatus.Running)
                 File.AppendAllLines(RunningFile, new[] { _name });
         }
