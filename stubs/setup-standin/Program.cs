@@ -11,6 +11,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Microsoft.Win32;
 
 namespace SetupStandin
@@ -64,6 +65,10 @@ namespace SetupStandin
                         var file = File.Exists(path) ? File.ReadAllLines(path) : new string[0];
                         Console.WriteLine(parts.Skip(1).SelectMany(k => file.Select(l => Regex.Match(l, @"^\s*" + Regex.Escape(k) + @"\s*=\s*'(.*)'")))
                             .FirstOrDefault(m => m.Success)?.Groups[1].Value);
+                        break;
+                    case "keep":
+                        // A program with a window stays open until it is ended.
+                        Thread.Sleep(Timeout.Infinite);
                         break;
                     case "service":
                         // The setup starts the service: the services stand-in keeps the running ones there.
