@@ -107,18 +107,19 @@ namespace N2nEdge
             var method = words[2];
             Func<string, string> packet = body => "{\"_tag\":\"" + tag + "\",\"_type\":" + body + "}";
 
-            replies.Add(packet("\"begin\",\"cmd\":\"" + method + "\""));
-            var rows = new List<string>();
+            // A refused request is answered by its error packet alone.
             if (auth.Length < 3 || auth[2] != Password)
-                rows.Add(packet("\"error\",\"error\":\"badauth\""));
+                replies.Add(packet("\"error\",\"error\":\"badauth\""));
             else if (type == "w" && method != "verbose" && method != "stop" && method != "post.test")
-                rows.Add(packet("\"error\",\"error\":\"readonly\""));
+                replies.Add(packet("\"error\",\"error\":\"readonly\""));
             else if (Commands.All(c => c[0] != method))
-                rows.Add(packet("\"error\",\"error\":\"unknowncmd\""));
+                replies.Add(packet("\"error\",\"error\":\"unknowncmd\""));
             else
-                rows.AddRange(Rows(type, method, words.Length > 3 ? words[3] : null).Select(r => packet("\"row\"," + r)));
-            replies.AddRange(rows);
-            replies.Add(packet("\"end\",\"cmd\":\"" + method + "\""));
+            {
+                replies.Add(packet("\"begin\",\"cmd\":\"" + method + "\""));
+                replies.AddRange(Rows(type, method, words.Length > 3 ? words[3] : null).Select(r => packet("\"row\"," + r)));
+                replies.Add(packet("\"end\",\"cmd\":\"" + method + "\""));
+            }
             _packetStats["transop"][0] += replies.Count;
             return replies;
         }

@@ -77,6 +77,13 @@ namespace Cybevex.Tests
         }
 
         [Fact]
+        public async Task CommandsIssuedTogetherEachGetTheirAnswer()
+        {
+            var calls = Enumerable.Range(0, 4).Select(_ => _command.Communities()).ToArray();
+            Assert.All(await Task.WhenAll(calls), community => Assert.Equal("mycommunity", community));
+        }
+
+        [Fact]
         public async Task RepliesWithAnotherTagAreSkipped()
         {
             using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))

@@ -21,6 +21,7 @@ namespace N2NManager.Edge
         private string _hostname = null;
         private int _tagID = 0;
         private object _tagLock = new object();
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// The token is captured once from the source. Cancelling that source aborts every pending
@@ -58,60 +59,70 @@ namespace N2NManager.Edge
 
         private async Task<List<string>> SendMsg(string msg)
         {
-            // Send datagram
-            Byte[] sendBytes = Encoding.ASCII.GetBytes(msg);
-            // ASCII turns any non-ASCII character in the password or command into '?', so such
-            // passwords are sent altered.
-            await client.SendAsync(sendBytes, sendBytes.GetLength(0));
-
-            // Receive datagram
-            Byte[] rcvPacket = new Byte[1024];
-            List<string> rcvMsgs = new List<string>();
-
-            // The token is checked only between datagrams. Without cancellation, this waits
-            // indefinitely for the matching end packet.
-            while (!token.IsCancellationRequested)
+            // One command at a time on this instance: the replies of one are not read by another.
+            await _sendLock.WaitAsync();
+            try
             {
-                var udpClientTask = client.ReceiveAsync();
-                var tasks = new[] { udpClientTask };
-                // WaitAny throws OperationCanceledException if the token is cancelled while
-                // waiting. The pending ReceiveAsync is then left running.
-                int index = Task.WaitAny(tasks, token);
-                // Covers cancellation that arrives just as a datagram completes, so a cancelled
-                // call never returns a partial list.
-                token.ThrowIfCancellationRequested();
+                // Send datagram
+                Byte[] sendBytes = Encoding.ASCII.GetBytes(msg);
+                // ASCII turns any non-ASCII character in the password or command into '?', so such
+                // passwords are sent altered.
+                await client.SendAsync(sendBytes, sendBytes.GetLength(0));
 
-                // The receive task has completed by now, so Result does not block. A socket
-                // failure surfaces here as an AggregateException.
-                rcvPacket = udpClientTask.Result.Buffer;
-                string rcvData = Encoding.ASCII.GetString(rcvPacket);
+                // Receive datagram
+                Byte[] rcvPacket = new Byte[1024];
+                List<string> rcvMsgs = new List<string>();
 
-                // Each reply is treated as one flat object: strip the braces and trailing newline,
-                // split on commas, drop every quote, leaving "key:value" items in arrival order.
-                // The newline must be trimmed before the closing brace, or the brace is never
-                // reached. A value that itself contains a comma is split across items and shifts
-                // every later index.
-                string[] parseData = rcvData.TrimStart('{').TrimEnd('\n').TrimEnd('}').Split(',');
-                parseData = parseData.Select(x => x.Replace("\"", string.Empty)).ToArray();
-
-                // Every datagram is kept, including those carrying other tags, so each caller must
-                // filter by its own tag again.
-                rcvMsgs.Add(rcvData);
-
-                // Ends at the end packet carrying this message's tag
-                if (parseData[0].Split(new char[] { ':' }, 2)[1] == msg.Split(' ')[1].Split(':')[0]
-                    && parseData[1].Split(new char[] { ':' }, 2)[1] == PacketType.end.ToString()
-                    )
+                // The token is checked only between datagrams. Without cancellation, this waits
+                // indefinitely for the matching end or error packet.
+                while (!token.IsCancellationRequested)
                 {
-                    // The loop ends only on the end packet whose tag matches this message. For "r
-                    // 7:1:n2n help", the tag compared is "7", taken as text from before the first
-                    // ':' of the second word. A begin, row or error packet with that tag does not
-                    // end the wait.
-                    break;
-                }
-            }
+                    var udpClientTask = client.ReceiveAsync();
+                    var tasks = new[] { udpClientTask };
+                    // WaitAny throws OperationCanceledException if the token is cancelled while
+                    // waiting. The pending ReceiveAsync is then left running.
+                    int index = Task.WaitAny(tasks, token);
+                    // Covers cancellation that arrives just as a datagram completes, so a cancelled
+                    // call never returns a partial list.
+                    token.ThrowIfCancellationRequested();
 
-            return rcvMsgs;
+                    // The receive task has completed by now, so Result does not block. A socket
+                    // failure surfaces here as an AggregateException.
+                    rcvPacket = udpClientTask.Result.Buffer;
+                    string rcvData = Encoding.ASCII.GetString(rcvPacket);
+
+                    // Each reply is treated as one flat object: strip the braces and trailing newline,
+                    // split on commas, drop every quote, leaving "key:value" items in arrival order.
+                    // The newline must be trimmed before the closing brace, or the brace is never
+                    // reached. A value that itself contains a comma is split across items and shifts
+                    // every later index.
+                    string[] parseData = rcvData.TrimStart('{').TrimEnd('\n').TrimEnd('}').Split(',');
+                    parseData = parseData.Select(x => x.Replace("\"", string.Empty)).ToArray();
+
+                    // Every datagram is kept, including those carrying other tags, so each caller must
+                    // filter by its own tag again.
+                    rcvMsgs.Add(rcvData);
+
+                    // Ends at the end or error packet carrying this message's tag
+                    if (parseData[0].Split(new char[] { ':' }, 2)[1] == msg.Split(' ')[1].Split(':')[0]
+                        && (parseData[1].Split(new char[] { ':' }, 2)[1] == PacketType.end.ToString()
+                            || parseData[1].Split(new char[] { ':' }, 2)[1] == PacketType.error.ToString())
+                        )
+                    {
+                        // The loop ends only on the end or error packet whose tag matches this
+                        // message: an edge answers a refused request with the error packet alone. For
+                        // "r 7:1:n2n help", the tag compared is "7", taken as text from before the
+                        // first ':' of the second word. A begin or row packet does not end the wait.
+                        break;
+                    }
+                }
+
+                return rcvMsgs;
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
 
         private int IncrementTag()
