@@ -15,7 +15,7 @@ namespace MachineSetup {
         /// </summary>
         public static bool IsInstalled() {
             // The v3.5 subkey being present is enough to count as installed.
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(RegistryKeyName);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(RegistryKeyName);
             return ndpKey != null;
         }
 
@@ -23,7 +23,7 @@ namespace MachineSetup {
         /// Gets the installed version. Returns null if not installed.
         /// </summary>
         public static string GetInstalledVersion() {
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(RegistryKeyName);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(RegistryKeyName);
             return ndpKey?.GetValue("Version")?.ToString();
         }
 
@@ -31,7 +31,7 @@ namespace MachineSetup {
         /// Gets install path. Returns null if not installed.
         /// </summary>
         public static string GetInstallPath() {
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(RegistryKeyName);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(RegistryKeyName);
             return ndpKey?.GetValue("InstallPath")?.ToString();
         }
 

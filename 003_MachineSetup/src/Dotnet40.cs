@@ -22,35 +22,35 @@ namespace MachineSetup {
         const string Full = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
 
         public static bool IsClientVersionInstalled() {
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Client);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Client);
             return ndpKey != null;
         }
 
         // ReSharper disable once InconsistentNaming
         public static bool IsFullVersionInstalled() {
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Full);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Full);
             return ndpKey != null;
         }
 
         public static string GetClientInstalledVersion() {
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Client);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Client);
             return ndpKey?.GetValue("Version")?.ToString();
         }
 
         public static string GetClientInstallPath() {
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Client);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Client);
             return ndpKey?.GetValue("InstallPath")?.ToString();
         }
 
         // ReSharper disable once InconsistentNaming
         public static string GetFullInstalledVersion() {
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Full);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Full);
             return ndpKey?.GetValue("Version")?.ToString();
         }
 
         // ReSharper disable once InconsistentNaming
         public static string GetFullInstallPath() {
-            RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Full);
+            using RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(Full);
             return ndpKey?.GetValue("InstallPath")?.ToString();
         }
 

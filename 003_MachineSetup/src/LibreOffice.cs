@@ -102,7 +102,7 @@ namespace MachineSetup {
         /// Get DisplayVersion registry key
         /// </summary>
         public static string DisplayVersion(this IApplicationBase app) {
-            return app.GetValue("DisplayVersion").ToString();
+            return app.GetValue("DisplayVersion")?.ToString();
         }
     }
 }

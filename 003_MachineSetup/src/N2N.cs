@@ -118,7 +118,7 @@ namespace MachineSetup {
         }
 
         private static int SetServiceProperty(string nssmPath, string serviceName, string property, string value) {
-            var process = OsUtils.StartProcess(nssmPath, $"set {serviceName} {property} {value}");
+            using var process = OsUtils.StartProcess(nssmPath, $"set {serviceName} {property} {value}");
             process.WaitForExit();
             Log.DebugFormat("Process exit code is {0} ", process.ExitCode);
             return process.ExitCode;
@@ -163,7 +163,7 @@ namespace MachineSetup {
             var displayName = GetServiceDisplayName(serviceName);
             if (displayName == null) return false;
 
-            var sc = new ServiceController(displayName);
+            using var sc = new ServiceController(displayName);
 
             // Only Running counts as started. StartPending and StopPending return false.
             return sc.Status == ServiceControllerStatus.Running;

@@ -28,7 +28,7 @@ namespace MachineSetup {
                 Log.InfoFormat("Parameters: {0}", parameters);
             }
 
-            var process = OsUtils.StartProcess(path, parameters);
+            using var process = OsUtils.StartProcess(path, parameters);
             process.WaitForExit();
             Log.DebugFormat("Process exit code is {0} ", process.ExitCode);
 
@@ -107,7 +107,7 @@ namespace MachineSetup {
         public static bool IsServiceStarted() {
             var remotelyDisplayName = GetServiceDisplayNameStatic();
             if (remotelyDisplayName == null) return false;
-            var sc = new ServiceController(remotelyDisplayName);
+            using var sc = new ServiceController(remotelyDisplayName);
 
             // Only Running counts as started. Pending states return false.
             return sc.Status == ServiceControllerStatus.Running;

@@ -196,5 +196,17 @@ namespace Cybevex.Tests
                 Assert.Equal("6.1.7601", OsUtils.GetOsVersionAndCaption().Value);
             }
         }
+
+        [Fact]
+        public void TcpPortsAreSeenOpenOnlyWhileSomethingListens()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.IPv6Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Assert.False(NetworkUtils.IsLocalTcpPortAvailable(port));
+            Assert.True(NetworkUtils.IsRemoteTcpPortOpen("::1", port, 2000));
+            listener.Stop();
+            Assert.False(NetworkUtils.IsRemoteTcpPortOpen("::1", port, 2000));
+        }
     }
 }

@@ -89,9 +89,8 @@ namespace MachineSetup.Utils
                 return true;
             }
 
-            // System.URI returns Is.Unc = true when it is a network path
-            Uri uri = new Uri(path);
-            return uri.IsUnc;            
+            // System.URI returns Is.Unc = true when it is a network path; a relative path is none
+            return Uri.TryCreate(path, UriKind.Absolute, out Uri uri) && uri.IsUnc;            
         }
 
         public static bool NetworkPathExists(string path, NetworkCredential credentials = null)
@@ -228,7 +227,7 @@ namespace MachineSetup.Utils
                 CreateNoWindow = true
             };
 
-            var process = new Process() { StartInfo = processStartInfor };
+            using var process = new Process() { StartInfo = processStartInfor };
             process.Start();
             process.WaitForExit();
             Log.DebugFormat(@"netsh finished with exit code {0}", process.ExitCode);
@@ -253,13 +252,16 @@ namespace MachineSetup.Utils
 
         public static bool IsLocalTcpPortAvailable(int port)
         {
-            if (port <= 1 || port > 65536) throw new ArgumentOutOfRangeException(nameof(port));
+            if (port < 1 || port > 65535) throw new ArgumentOutOfRangeException(nameof(port));
 
             bool isAvailable = true;
 
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
-            // Only the local end of active TCP connections is compared, and the first match ends
-            // the scan.
+            // A port that a service listens on is taken.
+            if (ipGlobalProperties.GetActiveTcpListeners().Any(x => x.Port == port)) return false;
+
+            // The local end of active TCP connections is compared, and the first match ends the
+            // scan.
             TcpConnectionInformation[] tcpConnectionInformation = ipGlobalProperties.GetActiveTcpConnections();
 
             foreach (var connectionInformation in tcpConnectionInformation)
@@ -276,7 +278,7 @@ namespace MachineSetup.Utils
 
         public static bool IsRemoteTcpPortOpen(string hostname, int port, int timeoutMiliseconds = 0)
         {
-            if (port <= 1 || port > 65536) throw new ArgumentOutOfRangeException(nameof(port));
+            if (port < 1 || port > 65535) throw new ArgumentOutOfRangeException(nameof(port));
 
             bool isOpen = false;
 
@@ -285,7 +287,8 @@ namespace MachineSetup.Utils
                 // Only the first address returned by DNS is tried.
                 IPAddress ipAddress = Dns.GetHostAddresses(hostname)[0];
 
-                System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+                // The socket is of the address's family, and is closed as the try block is left.
+                using System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(ipAddress.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
 
                 // wait for a timeout to connect
                 if (timeoutMiliseconds > 0)
@@ -294,7 +297,9 @@ namespace MachineSetup.Utils
                     // socket is closed afterwards either way.
                     IAsyncResult result = socket.BeginConnect(ipAddress, port, null, null);
 
-                    isOpen = result.AsyncWaitHandle.WaitOne(timeoutMiliseconds);
+                    // The wait also ends when the connection is refused: only a connected socket
+                    // counts as open.
+                    isOpen = result.AsyncWaitHandle.WaitOne(timeoutMiliseconds) && socket.Connected;
 
                     socket.Close();
                 }
