@@ -27,10 +27,9 @@ namespace Cybevex
                 // START THIS WAY FOR Log4Net: 
                 // use log4net to create the logger and send it to globals
 
-                var assemblyPath = System.IO.Directory.GetCurrentDirectory();
+                var assemblyPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 var assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
-                // Looked up in the current directory, not the program's folder; an assembly named
-                // App reads App.log4net.
+                // Looked up in the program's folder; an assembly named App reads App.log4net.
                 var log4netconfigFile = System.IO.Path.Combine(assemblyPath, assemblyName + ".log4net");
 
                 // If the configuration file is there, use it; otherwise use the default

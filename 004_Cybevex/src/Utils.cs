@@ -131,6 +131,8 @@ namespace Cybevex
     {
       Console.Write("{0} : ", question);
       var answ = Console.ReadLine();
+      // At the end of the input no answer can come any more.
+      if (answ == null && !allowNulls) throw new System.IO.EndOfStreamException();
 
       Console.Write("\r");
 
@@ -307,7 +309,7 @@ namespace Cybevex
         Console.Write(string.Empty.PadRight(q.Length + str.Length, ' '));
         Console.Write("\r");
         Console.WriteLine("Dozvoljene vrijednosti su {0}", string.Join(", ", allowedValues.ToList().Select(x => x.ToString()).ToArray()));
-        return AskNumber(question, allowedValues);
+        return AskNumber(question, allowedValues, defaultValue);
       }
 
       return number;
@@ -366,7 +368,7 @@ namespace Cybevex
         Console.Write(string.Empty.PadRight(q.Length + str.Length, ' '));
         Console.Write("\r");
         Console.WriteLine("Minimalna vrijednost je {0}", minValue);
-        return AskNumber(question, minValue, maxValue);
+        return AskNumber(question, minValue, maxValue, defaultValue);
       }
 
       if (number > maxValue)
@@ -374,7 +376,7 @@ namespace Cybevex
         Console.Write(string.Empty.PadRight(q.Length + str.Length, ' '));
         Console.Write("\r");
         Console.WriteLine("Maksimalna vrijednost je {0}", maxValue);
-        return AskNumber(question, minValue, maxValue);
+        return AskNumber(question, minValue, maxValue, defaultValue);
       }
 
       Console.Write("\n");
@@ -609,7 +611,7 @@ namespace Cybevex
       if (key.KeyChar.ToString().ToLower() != yes.ToString().ToLower() && !String.Equals(key.KeyChar.ToString(), no.ToString(), StringComparison.InvariantCultureIgnoreCase))
       {
         Console.Write("\r");
-        return AskYesNo(question, yes, no);
+        return AskYesNo(question, yes, no, answerIfAccept);
       }
 
       Console.Write(key.KeyChar);
