@@ -53,7 +53,7 @@ public class AcrobatReader
                     _log.Debug(task.Exception.Flatten().GetBaseException());
                 }
 
-                if (task.Result)
+                if (!task.IsFaulted && task.Result)
                 {
                     _log.Debug("Acrobat Reader je instaliran");
                 }

@@ -6,7 +6,7 @@ namespace Calriza.MachineSetup
         {
             AcrobatReaderx86Exe = "AcroRdrDC1502020039_en_US.exe";
             AcrobatReaderx64Exe = "AcroRdrDC1502020039_en_US.exe";
-            WebUrl = @"http://setup-server.example/files/exe";
+            WebUrl = @"https://setup-server.example/files/exe";
             SetupCommandLineParameters = @"/sAll /rs";
         }
 

@@ -11,7 +11,7 @@ namespace Calriza.MachineSetup
     {
         public CalrizaCertOptions()
         {
-            SetupConfigurationFileWebUrl = "http://downloads.example/setup/configuration";
+            SetupConfigurationFileWebUrl = "https://downloads.example/setup/configuration";
 
             RootCaCertFile = "calriza.cer";
             RootCaCertThumbprint = "19fff83d9f911b8fa942bf1d24dbc2a02aea3302";

@@ -12,8 +12,9 @@ namespace Calriza.MachineSetup
             SqlServerAddress = "192.168.5.32";
             // The program's configuration file (appSettings) may point it elsewhere.
             SqlServerAddress = System.Configuration.ConfigurationManager.AppSettings["SqlServerAddress"] ?? SqlServerAddress;
-            SqlServerUsername = "sa";
-            SqlServerPassword = "<sql-password>";
+            // The account and its password are read from the program's configuration file.
+            SqlServerUsername = System.Configuration.ConfigurationManager.AppSettings["SqlServerUsername"] ?? string.Empty;
+            SqlServerPassword = System.Configuration.ConfigurationManager.AppSettings["SqlServerPassword"] ?? string.Empty;
 
             DatabaseName = "Calriza";
             ConnectTimeOut = 10;

@@ -59,7 +59,7 @@ namespace Calriza.MachineSetup
                         _log.Debug(t.Exception.Flatten().GetBaseException());
                     }
 
-                    if (t.Result)
+                    if (!t.IsFaulted && t.Result)
                     {
                         _log.Debug("Google Chrome je instaliran");
                     }

@@ -6,7 +6,7 @@ namespace Calriza.MachineSetup
         {
             Chromex86Exe = "chrome_installer.exe";
             Chromex64Exe = "chrome_installer.exe";
-            WebUrl = "http://downloads.example/setup/exe";
+            WebUrl = "https://downloads.example/setup/exe";
             SetupCommandLineParameters = "/silent /install";
         }
 

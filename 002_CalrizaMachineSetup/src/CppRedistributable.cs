@@ -53,7 +53,7 @@ namespace Calriza.MachineSetup
                         _log.Debug(task.Exception.Flatten().GetBaseException());
                     }
 
-                    if (task.Result)
+                    if (!task.IsFaulted && task.Result)
                     {
                         _log.Info("C++ Redistributable je instaliran");
                     }

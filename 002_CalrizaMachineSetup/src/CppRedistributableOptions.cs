@@ -6,7 +6,7 @@ namespace Calriza.MachineSetup
         {
             CppRedistributablex86Exe = "VC_redist.x86.exe";
             CppRedistributablex64Exe = "VC_redist.x64.exe";
-            WebUrl = "http://downloads.example/setup/exe";
+            WebUrl = "https://downloads.example/setup/exe";
             SetupCommandLineParameters = "/q /norestart";
         }
 

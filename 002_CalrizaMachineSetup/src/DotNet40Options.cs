@@ -5,7 +5,7 @@ namespace Calriza.MachineSetup
         public DotNet40Options()
         {
             Dotnet40Exe = "dotnetFx40_Full_x86_x64.exe";
-            WebUrl = "http://downloads.example/setup/exe";
+            WebUrl = "https://downloads.example/setup/exe";
             SetupCommandLineParameters = "/q /norestart";
         }
 

@@ -5,10 +5,10 @@ namespace Calriza.MachineSetup
         public DotNet462Options()
         {
             Dotnet462Exe = "NDP462-KB3151800-x86-x64-AllOS-ENU.exe";
-            WebUrl = @"http://setup-server.example/files/exe";
+            WebUrl = @"https://setup-server.example/files/exe";
 
             SetupConfigurationFile = "MicRooCerAut2011_2011_03_22.crt";
-            SetupConfigurationFileWebUrl = @"http://setup-server.example/files/configuration";
+            SetupConfigurationFileWebUrl = @"https://setup-server.example/files/configuration";
             SetupCommandLineParameters = "/q /norestart";
         }
 

@@ -5,10 +5,10 @@ namespace Calriza.MachineSetup
         public DotNet472Options()
         {
             Dotnet472Exe = "NDP472-KB4054530-x86-x64-AllOS-ENU.exe";
-            WebUrl = @"http://setup-server.example/files/exe";
+            WebUrl = @"https://setup-server.example/files/exe";
 
             SetupConfigurationFile = "MicRooCerAut2011_2011_03_22.crt";
-            SetupConfigurationFileWebUrl = @"http://setup-server.example/files/configuration";
+            SetupConfigurationFileWebUrl = @"https://setup-server.example/files/configuration";
             SetupCommandLineParameters = "/q /norestart";
         }
 

@@ -47,6 +47,7 @@ public class Dotnet35
                     {
                         _log.Error("Windows Update servise nije uspješno pokrenut.");
                         _log.Error(".NET Framework 3.5 nije instaliran.");
+                        return;
                     }
 
                     _log.Debug("Windows Update servis uspješno podešen.");
@@ -138,7 +139,7 @@ public class Dotnet35
 
     public static bool IsWindowsUpdateServiceStarted()
     {
-        ServiceController sc = new ServiceController(windowsUpdateService);
+        using ServiceController sc = new ServiceController(windowsUpdateService);
 
         return sc.Status == ServiceControllerStatus.Running;
     }

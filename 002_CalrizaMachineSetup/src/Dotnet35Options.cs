@@ -11,7 +11,7 @@ namespace Calriza.MachineSetup
         public DotNet35Options()
         {
             Dotnet35Exe = "dotnetfx35.exe"; // default exe-a koji instalira dotNet 3.5 se treba nalaziti na weburlu
-            WebUrl = "http://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
+            WebUrl = "https://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
             SetupCommandLineParameters = "/q /norestart"; // defaultni parametri koji se predaju setup exe-u
         }
 

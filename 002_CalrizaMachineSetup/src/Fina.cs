@@ -182,9 +182,9 @@ namespace Calriza.MachineSetup
                 _log.DebugFormat("Fina certifikat {0} je već instaliran", options.Rdctduca2015CertFile);
             }
 
-            // The error summary is written only if at least one certificate was added. One failed
+            // The summary is written if a certificate was added or one failed. One failed
             // certificate among three turns the whole result into an error.
-            if (installationPerformed)
+            if (installationPerformed || !(certExists && certExists1 && certExists2))
             {
                 if (certExists && certExists1 && certExists2)
                 {

@@ -4,7 +4,7 @@ namespace Calriza.MachineSetup
     {
         public FinaOptions()
         {
-            SetupConfigurationFileWebUrl = @"http://setup-server.example/files/configuration";
+            SetupConfigurationFileWebUrl = @"https://setup-server.example/files/configuration";
 
             RootCaCertFile = "FinaRootCA.cer";
             RootCaCertThumbprint = "6202BF169AF27FA67ED0CEC66B782B83226126E9";

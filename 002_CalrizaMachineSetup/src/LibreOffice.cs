@@ -59,7 +59,7 @@ public class LibreOffice
                     _log.Debug(task.Exception.Flatten().GetBaseException());
                 }
 
-                if (task.Result)
+                if (!task.IsFaulted && task.Result)
                 {
                     _log.Debug("LibreOffice je instaliran");
                     if (!global::MachineSetup.CppRedistributable.IsInstalled())

@@ -6,7 +6,7 @@ namespace Calriza.MachineSetup
         {
             LibreOfficex86Exe = "LibreOffice_7.2.5_Win_x86.msi";
             LibreOfficex64Exe = "LibreOffice_7.2.5_Win_x64.msi";
-            WebUrl = @"http://setup-server.example/files/exe";
+            WebUrl = @"https://setup-server.example/files/exe";
             SetupCommandLineParameters = @"/norestart /qn SELECT_WORD=1 SELECT_EXCEL=1 SELECT_POWERPOINT=1 REGISTER_ALL_MSO_TYPES=1 UI_LANGS=en_US,hr,bs RebootYesNo=No ISCHECKFORPRODUCTUPDATES=0 QUICKSTART=0 VC_REDIST=0";
         }
 

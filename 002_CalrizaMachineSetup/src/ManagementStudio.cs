@@ -55,7 +55,7 @@ namespace Calriza.MachineSetup
                         _log.Debug(task.Exception.Flatten().GetBaseException());
                     }
 
-                    if (task.Result)
+                    if (!task.IsFaulted && task.Result)
                     {
                         _log.Debug("SQL Server Management Studio je instaliran");
                     }

@@ -6,7 +6,7 @@ namespace Calriza.MachineSetup
         public ManagementStudioOptions()
         {
             SSMSExe = "SSMS-Setup-ENU.exe";
-            WebUrl = "http://downloads.example/setup/exe";
+            WebUrl = "https://downloads.example/setup/exe";
             SetupCommandLineParameters = "/INSTALL /QUIET /DoNotInstallAzureDataStudio=1";
         }
 

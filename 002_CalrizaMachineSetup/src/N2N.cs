@@ -68,7 +68,7 @@ namespace Calriza.MachineSetup
                             _log.Error(task.Exception.Flatten().GetBaseException().Message);
                             _log.Debug(task.Exception.Flatten().GetBaseException());
                         }
-                        if (task.Result)
+                        if (!task.IsFaulted && task.Result)
                         {
                             _log.Info("N2N edge.exe je instaliran");
                             AddFirewallException(options.EdgePath);

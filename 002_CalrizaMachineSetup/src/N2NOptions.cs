@@ -17,7 +17,7 @@ namespace Calriza.MachineSetup
             Nssmx86Exe = "nssm_X86.exe";
             Nssmx64Exe = "nssm_X64.exe";
             EdgeExe = "edge.exe";
-            WebUrl = "http://downloads.example/setup/exe";
+            WebUrl = "https://downloads.example/setup/exe";
             ClientAdapterName = "OpenVPN";
             ServiceAdapterName = "N2N-SERVER";
             ServiceConf = "edge.conf";

@@ -147,9 +147,8 @@ namespace Calriza.MachineSetup
                     var installOpenVpnTask = taskFactory.StartNew(() =>global::MachineSetup.OpenVpn.Install(openvpnSetupLocation, parameters));
                     _progressHelper.ShowIndeterminateProgress(() => installOpenVpnTask.IsCompleted);
 
-                    // If the installer task faulted, its base exception is logged here. Reading
-                    // Result below then throws an AggregateException, so the exception still
-                    // leaves this method after being logged.
+                    // If the installer task faulted, its base exception is logged here and the
+                    // install counts as failed below.
                     if (installOpenVpnTask.Exception != null)
                     {
                         _log.Error(installOpenVpnTask.Exception.Flatten().GetBaseException().Message);
@@ -158,7 +157,7 @@ namespace Calriza.MachineSetup
 
                     // Result is only reached once ShowIndeterminateProgress has seen IsCompleted,
                     // so it does not block here.
-                    if (installOpenVpnTask.Result)
+                    if (!installOpenVpnTask.IsFaulted && installOpenVpnTask.Result)
                     {
                         // After a successful install the TAP adapters are removed.
                         // InstallOpenVpnServer and InstallOpenVpnClient later add one and rename
@@ -701,7 +700,7 @@ namespace Calriza.MachineSetup
                     WindowStyle = ProcessWindowStyle.Hidden,
                     WorkingDirectory = global::MachineSetup.OpenVpn.EasyRsaDir()
                 };
-                var process = new Process()
+                using var process = new Process()
                 {
                     StartInfo = startInfo
                 };

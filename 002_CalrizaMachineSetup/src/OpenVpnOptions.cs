@@ -14,9 +14,9 @@ namespace Calriza.MachineSetup
             OpenVpnx64Exe = "openvpn-install-2.3.12-I602-x86_64.exe"; // default 64-bitnog exe-a se treba nalaziti na weburlu
             OpenVpnServx86Exe = "OpenVpnServx86.exe"; // default 32-bitnog exe-a se treba nalaziti na weburlu
             OpenVpnServx64Exe = "OpenVpnServx64.exe"; // default 64-bitnog exe-a se treba nalaziti na weburlu
-            WebUrl = "http://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
+            WebUrl = "https://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
             SetupConfigurationFile = "openvpn.cer"; // default konfiguracija za instalaciju        
-            SetupConfigurationFileWebUrl = "http://downloads.example/setup/configuration"; // default web url konfiguracije
+            SetupConfigurationFileWebUrl = "https://downloads.example/setup/configuration"; // default web url konfiguracije
             SetupCommandLineParameters = "/S /SELECT_SHORTCUTS=0 /SELECT_OPENVPN=1 /SELECT_SERVICE=1 /SELECT_TAP=1 /SELECT_OPENVPNGUI=1 /SELECT_ASSOCIATIONS=1 /SELECT_OPENSSL_UTILITIES=1 /SELECT_EASYRSA=1 /SELECT_PATH=1 /SELECT_OPENSSLDLLS=1 /SELECT_LZODLLS=1 /SELECT_PKCS11DLLS=1"; // defaultni parametri koji se predaju setup exe-u
             ClientAdapterName = "OpenVPN"; // default ime network adaptera na strani klijenta
             ServerAdapterName = "OpenVPN-SERVER"; // default ime network adaptera na strani servera

@@ -276,11 +276,11 @@ namespace Calriza.MachineSetup
                     var httpRemotelyUrl = "https://remote.example/token/token/" + deviceId + "/" + serverVerificationToken;
                     var httpRemotelyRequest = System.Net.WebRequest.Create(httpRemotelyUrl);
 
-                    var httpRemotelyResponse = (System.Net.HttpWebResponse)httpRemotelyRequest.GetResponse();
+                    using var httpRemotelyResponse = (System.Net.HttpWebResponse)httpRemotelyRequest.GetResponse();
                     if (httpRemotelyResponse.StatusCode == System.Net.HttpStatusCode.OK)
                     {
 
-                        RegistryKey sk1 = Registry.CurrentUser.CreateSubKey(@"Software\Calriza");
+                        using RegistryKey sk1 = Registry.CurrentUser.CreateSubKey(@"Software\Calriza");
                         sk1.SetValue("RemotelyTokenUpdated", true);
                         _log.Info("Remotely token uspješno poslan.");
                     }

@@ -6,10 +6,10 @@ namespace Calriza.MachineSetup
         {
             RemotelyAgentExe = "Remotely_Install-[523e].exe";
             RemotelyDesktopExe  = "Remotely_Desktop.exe";
-            WebUrl = "http://downloads.example/setup/exe";
+            WebUrl = "https://downloads.example/setup/exe";
             MicrosoftCertFile = "MicRooCerAut_2010-06-23.crt";
             X1CertFile = "isrgrootx1.der";
-            SetupConfigurationFileWebUrl = "http://downloads.example/setup/configuration";
+            SetupConfigurationFileWebUrl = "https://downloads.example/setup/configuration";
             SetupCommandLineParameters = "-install -quiet -organizationid \"<organization-id>\" -serverurl \"https://remote.support.example\" -devicegroup \"Operativa\"";
             RemotelyDesktopSubDir = "Desktop";
             ClientDesktopShortcutTitle = "Tehnička podrška";

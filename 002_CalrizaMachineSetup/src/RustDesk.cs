@@ -51,7 +51,7 @@ namespace Calriza.MachineSetup
                         _log.Debug(task.Exception.Flatten().GetBaseException());
                     }
 
-                    if (task.Result)
+                    if (!task.IsFaulted && task.Result)
                     {
                         _log.Debug("RustDesk je instaliran");
                     }
@@ -113,7 +113,7 @@ namespace Calriza.MachineSetup
                     _log.Debug(task.Exception.Flatten().GetBaseException());
                 }
 
-                if (task.Result)
+                if (!task.IsFaulted && task.Result)
                 {
                     _log.Debug("Lozinka za RustDesk je postavljena");
                 }
@@ -139,7 +139,7 @@ namespace Calriza.MachineSetup
                     _log.Debug(task.Exception.Flatten().GetBaseException());
                 }
 
-                if (task.Result)
+                if (!task.IsFaulted && task.Result)
                 {
                     _log.Debug("RustDesk Id je postavljen");
                 }
@@ -165,7 +165,7 @@ namespace Calriza.MachineSetup
                     _log.Debug(task.Exception.Flatten().GetBaseException());
                 }
 
-                if (task.Result)
+                if (!task.IsFaulted && task.Result)
                 {
                     _log.Debug("RustDesk server je konfiguriran");
                 }
@@ -190,7 +190,7 @@ namespace Calriza.MachineSetup
                     _log.Debug(task.Exception.Flatten().GetBaseException());
                 }
 
-                if (task.Result)
+                if (!task.IsFaulted && task.Result)
                 {
                     _log.Debug("RustDesk direktno spajanje je konfigurirano");
                 }
@@ -244,7 +244,7 @@ namespace Calriza.MachineSetup
                 return false;
             }
             _log.DebugFormat("Pokrećem {0}", executable);
-            var proc = System.Diagnostics.Process.Start(executable);
+            using var proc = System.Diagnostics.Process.Start(executable);
             return true;
         }
     }

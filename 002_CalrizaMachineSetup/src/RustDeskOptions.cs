@@ -7,7 +7,7 @@ namespace Calriza.MachineSetup
         public RustDeskOptions()
         {
             RustDeskExe = "rustdesk.exe";
-            WebUrl = "http://downloads.example/setup/exe";
+            WebUrl = "https://downloads.example/setup/exe";
             Config = "rustdesk-host=remote.example,relay=remote.example,key=<RUSTDESK_SERVER_KEY>";
             Password = "<RUSTDESK_PASSWORD>";
             DirectServer = true;

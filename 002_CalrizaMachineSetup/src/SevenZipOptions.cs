@@ -12,7 +12,7 @@ namespace Calriza.MachineSetup
         {
             SevenZipx86Exe = "7z1604.exe"; // default 32-bitnog exe-a se treba nalaziti na weburlu
             SevenZipx64Exe = "7z1604-x64.exe"; // default 64-bitnog exe-a se treba nalaziti na weburlu
-            WebUrl = "http://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
+            WebUrl = "https://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
             SetupCommandLineParameters = "/S"; // defaultni parametri koji se predaju setup exe-u
         }
 

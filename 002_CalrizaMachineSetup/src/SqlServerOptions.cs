@@ -16,9 +16,9 @@ namespace Calriza.MachineSetup
         {
             var is64Bit = OsUtils.Is64BitOperatingSystem();
             Version = is64Bit ? SqlServerVersion.Sql2008R2 : SqlServerVersion.Sql2005; // default je Sql2008R2, ali samo ako je instalacija 64bitna; inače je sql2005          
-            WebUrl = "http://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
-            SetupConfigurationFileWebUrl = "http://downloads.example/setup/configuration"; // default web url konfiguracije za ini
-            SqlScriptsWebUrl = "http://downloads.example/setup/sqlscripts"; // default web url sql skripti
+            WebUrl = "https://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
+            SetupConfigurationFileWebUrl = "https://downloads.example/setup/configuration"; // default web url konfiguracije za ini
+            SqlScriptsWebUrl = "https://downloads.example/setup/sqlscripts"; // default web url sql skripti
             SetupCommandLineParameters = "/CONFIGURATIONFILE=\"{0}\"";
             ScriptsIndexFile = "scripts.txt";
             Password = null;

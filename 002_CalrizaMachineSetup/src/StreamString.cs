@@ -22,7 +22,9 @@ namespace Calriza.MachineSetup
             len = _ioStream.ReadByte() * 256;
             len += _ioStream.ReadByte();
             var inBuffer = new byte[len];
-            _ioStream.Read(inBuffer, 0, len);
+            // A message may come in several reads.
+            for (int read = 0, count; read < len && (count = _ioStream.Read(inBuffer, read, len - read)) > 0; )
+                read += count;
 
             return _streamEncoding.GetString(inBuffer);
         }

@@ -44,7 +44,7 @@ namespace Calriza.MachineSetup
                         try
                         {
                             Globals.Log.Debug("Pokušavam se spojiti na NamedPipe server");
-                            var pipeClient = new NamedPipeClientStream(".", "calriza", PipeDirection.InOut,
+                            using var pipeClient = new NamedPipeClientStream(".", "calriza", PipeDirection.InOut,
                                 PipeOptions.None,
                                 TokenImpersonationLevel.None);
                             pipeClient.Connect(1000);

@@ -54,7 +54,7 @@ namespace Calriza.MachineSetup
                         _log.Debug(task.Exception.Flatten().GetBaseException());
                     }
 
-                    if (task.Result)
+                    if (!task.IsFaulted && task.Result)
                     {
                         _log.Info("TAP driver je instaliran");
                         var taskRemove = taskFactory.StartNew(() => global::MachineSetup.TapDriver.RemoveTapAdapters());

@@ -6,7 +6,7 @@ namespace Calriza.MachineSetup
         {
             TapDriver86Exe = "tap-windows-9.24.7-I601-Win10.exe";
             TapDriverx64Exe = "tap-windows-9.24.7-I601-Win10.exe";
-            WebUrl = "http://downloads.example/setup/exe";
+            WebUrl = "https://downloads.example/setup/exe";
             SetupCommandLineParameters = "/S SELECT_UTILITIES=1";
         }
 

@@ -12,7 +12,7 @@ namespace Calriza.MachineSetup
         {
             TeamViewerx86Exe = "TeamViewer_Setup-vfd.exe"; // default 32-bitnog exe-a se treba nalaziti na weburlu
             TeamViewerx64Exe = "TeamViewer_Setup-vfd.exe"; // default 64-bitnog exe-a se treba nalaziti na weburlu
-            WebUrl = "http://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
+            WebUrl = "https://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
             SetupCommandLineParameters = "/S"; // defaultni parametri koji se predaju setup exe-u
             Password = "<TEAMVIEWER_PASSWORD>"; // default lozinka
         }

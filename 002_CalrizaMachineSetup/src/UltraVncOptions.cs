@@ -12,9 +12,9 @@ namespace Calriza.MachineSetup
         {
             UltraVncx86Exe = "UltraVNC_Setup_x86.exe"; // default 32-bitnog exe-a se treba nalaziti na weburlu
             UltraVncx64Exe = "UltraVNC_Setup_x64.exe"; // default 64-bitnog exe-a se treba nalaziti na weburlu
-            WebUrl = "http://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
+            WebUrl = "https://downloads.example/setup/exe"; // default web url adresa na kojoj se nalaze instalacije
             SetupConfigurationFile = "ultravnc.inf"; // default konfiguracija instalacije
-            SetupConfigurationFileWebUrl = "http://downloads.example/setup/configuration"; // default web url adresa konfiguracije
+            SetupConfigurationFileWebUrl = "https://downloads.example/setup/configuration"; // default web url adresa konfiguracije
             SetupCommandLineParameters = "/verysilent /norestart /loadinf=\"{0}\""; // {0} je konfiguracija, {1} lozinka
             Password = "<ULTRAVNC_PASSWORD>"; // default lozinka
             AllowLoopback = true;

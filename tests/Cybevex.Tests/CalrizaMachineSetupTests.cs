@@ -24,7 +24,7 @@ namespace Cybevex.Tests
             var inDownload = Path.Combine(CalrizaEnvironment.Download, "exe", "7z-test-x64.exe");
             var onShare = Path.Combine(CalrizaEnvironment.Share, "exe", "7z-test-x64.exe");
 
-            Assert.Equal("http://downloads.example/setup/exe/7z-test-x64.exe", FileLocations.SevenZipSetupLocation(options));
+            Assert.Equal("https://downloads.example/setup/exe/7z-test-x64.exe", FileLocations.SevenZipSetupLocation(options));
 
             File.WriteAllText(onShare, "");
             Assert.Equal(onShare, FileLocations.SevenZipSetupLocation(options));
@@ -97,6 +97,15 @@ namespace Cybevex.Tests
         {
             var summary = new SummaryLog();
             return (new TripleLogger(LogManager.GetLogger("test"), new ConsoleLog(), summary), summary);
+        }
+
+        [Fact]
+        public void ASetupThatCannotStartIsReportedAsNotInstalled()
+        {
+            File.WriteAllText(Path.Combine(CalrizaEnvironment.Download, "exe", "chrome-nije-program.exe"), "");
+            var (log, summary) = Logger();
+            new Calriza.MachineSetup.Chrome(log, new Utils(log)).Install(new ChromeOptions { Chromex64Exe = "chrome-nije-program.exe", Chromex86Exe = "chrome-nije-program.exe" });
+            Assert.Contains("WARN: Google Chrome nije instaliran", summary.GetSummary());
         }
 
         [Fact]
