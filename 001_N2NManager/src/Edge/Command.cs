@@ -70,7 +70,6 @@ namespace N2NManager.Edge
                 await client.SendAsync(sendBytes, sendBytes.GetLength(0));
 
                 // Receive datagram
-                Byte[] rcvPacket = new Byte[1024];
                 List<string> rcvMsgs = new List<string>();
 
                 // The token is checked only between datagrams. Without cancellation, this waits
@@ -78,18 +77,16 @@ namespace N2NManager.Edge
                 while (!token.IsCancellationRequested)
                 {
                     var udpClientTask = client.ReceiveAsync();
-                    var tasks = new[] { udpClientTask };
                     // WaitAny throws OperationCanceledException if the token is cancelled while
                     // waiting. The pending ReceiveAsync is then left running.
-                    int index = Task.WaitAny(tasks, token);
+                    Task.WaitAny(new[] { udpClientTask }, token);
                     // Covers cancellation that arrives just as a datagram completes, so a cancelled
                     // call never returns a partial list.
                     token.ThrowIfCancellationRequested();
 
                     // The receive task has completed by now, so Result does not block. A socket
                     // failure surfaces here as an AggregateException.
-                    rcvPacket = udpClientTask.Result.Buffer;
-                    string rcvData = Encoding.ASCII.GetString(rcvPacket);
+                    string rcvData = Encoding.ASCII.GetString(udpClientTask.Result.Buffer);
 
                     // Each reply is treated as one flat object: strip the braces and trailing newline,
                     // split on commas, drop every quote, leaving "key:value" items in arrival order.
@@ -609,8 +606,8 @@ namespace N2NManager.Edge
         {
             int localTag = IncrementTag();
             // The reply is awaited but not inspected. Errors from the node are neither logged nor
-            // returned, and the call only completes once this tag's end packet arrives.
-            List<string> rcvMsgs = await SendMsg(String.Format("{0} {1}:1:{2} verbose {3}", MessageType.w, localTag, password, level));
+            // returned, and the call only completes once this tag's end or error packet arrives.
+            await SendMsg(String.Format("{0} {1}:1:{2} verbose {3}", MessageType.w, localTag, password, level));
         }
         /// <summary>
         /// VERBOSE : This command gets the log verbosity. Source: https://github.com/ntop/n2n/blob/dev/doc/management/manage-v2.3.md#verbose
@@ -668,7 +665,7 @@ namespace N2NManager.Edge
             int localTag = IncrementTag();
             // The caller picks the message type, and its enum name becomes the first word of the
             // request.
-            List<string> rcvMsgs = await SendMsg(String.Format("{0} {1}:1:{2} post.test", msgType.ToString(), localTag, password));
+            List<string> rcvMsgs = await SendMsg(String.Format("{0} {1}:1:{2} post.test", msgType, localTag, password));
 
             List<EPostTestMsg> messages = new List<EPostTestMsg>();
 
