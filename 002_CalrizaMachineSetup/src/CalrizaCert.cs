@@ -16,9 +16,6 @@ namespace Calriza.MachineSetup
             RootCaCertFile = "calriza.cer";
             RootCaCertThumbprint = "19fff83d9f911b8fa942bf1d24dbc2a02aea3302";
 
-            RootCaCertFile = "calriza.cer";
-            RootCaCertThumbprint = "19fff83d9f911b8fa942bf1d24dbc2a02aea3302";
-
             CodeCertFile = "udes.cer";
             CodeCertThumbprint = "cd62e056cc9b51289ae15de315d8e8f6946e4124";
         }

@@ -1,5 +1,4 @@
 using System;
-using Calriza.Enums;
 using MachineSetup.Utils;
 
 namespace Calriza.MachineSetup
@@ -96,7 +95,7 @@ public static class CalrizaIniFile
         if (!(sifraStroja>0)) throw new ArgumentOutOfRangeException(nameof(sifraStroja));
         return UpdateIni("Calriza", "SifraStroja", sifraStroja.ToString());
     }
-    public static bool SetSifraIdaljenogStroja(int sifraUdaljenogStroja)
+    public static bool SetSifraUdaljenogStroja(int sifraUdaljenogStroja)
     {
         if (sifraUdaljenogStroja<0) throw new ArgumentOutOfRangeException(nameof(sifraUdaljenogStroja));
 

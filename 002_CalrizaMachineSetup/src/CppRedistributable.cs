@@ -41,10 +41,10 @@ namespace Calriza.MachineSetup
                 {
                     _log.DebugFormat("C++ Redistributable instalacija se nalazi na lokaciji {0}", FileLocations.CppRedistributableSetupLocation(options));
 
-                    var setupParamaters = options.SetupCommandLineParameters;
+                    var setupParameters = options.SetupCommandLineParameters;
                     _log.Info("Instaliram C++ Redistributable");
                     var taskFactory = new TaskFactory();
-                    var task = taskFactory.StartNew(() => global::MachineSetup.CppRedistributable.Install(FileLocations.CppRedistributableSetupLocation(options), setupParamaters));
+                    var task = taskFactory.StartNew(() => global::MachineSetup.CppRedistributable.Install(FileLocations.CppRedistributableSetupLocation(options), setupParameters));
                     _progressHelper.ShowIndeterminateProgress(() => task.IsCompleted);
 
                     if (task.Exception != null)

@@ -133,7 +133,7 @@ public class Dotnet35
         if (progress.Current < 100)
             _progressBar?.Report(progress.Current / 100d);
         else
-            _progressBar?.Report((double)progress.Current / (double)progress.Total);
+            _progressBar?.Report((double)progress.Current / progress.Total);
     }
 
 

@@ -45,8 +45,8 @@ namespace Calriza.MachineSetup
                         _log.Info("Instaliram .NET Framework 4.0");
 
                         var taskFactory = new TaskFactory();
-                        var setupParametars = options.SetupCommandLineParameters;
-                        var task = taskFactory.StartNew(() => global::MachineSetup.Dotnet40.Install(FileLocations.DotNet40SetupLocation(options), setupParametars));
+                        var setupParameters = options.SetupCommandLineParameters;
+                        var task = taskFactory.StartNew(() => global::MachineSetup.Dotnet40.Install(FileLocations.DotNet40SetupLocation(options), setupParameters));
                         _progressHelper.ShowIndeterminateProgress(() => task.IsCompleted);
 
                         if (task.Exception != null)
@@ -96,8 +96,8 @@ namespace Calriza.MachineSetup
                         _log.Info("Instaliram .NET Framework 4.0");
 
                         var taskFactory = new TaskFactory();
-                        var setupParametars = options.SetupCommandLineParameters;
-                        var task = taskFactory.StartNew(() => global::MachineSetup.Dotnet40.Install(FileLocations.DotNet40SetupLocation(options), setupParametars));
+                        var setupParameters = options.SetupCommandLineParameters;
+                        var task = taskFactory.StartNew(() => global::MachineSetup.Dotnet40.Install(FileLocations.DotNet40SetupLocation(options), setupParameters));
                         _progressHelper.ShowIndeterminateProgress(() => task.IsCompleted);
 
                         if (task.Exception != null)

@@ -20,7 +20,3 @@ namespace Calriza.MachineSetup
         Auto = 3
     }
 }
-
-namespace Calriza.Enums
-{
-}

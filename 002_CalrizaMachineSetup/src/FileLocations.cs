@@ -182,13 +182,13 @@ namespace Calriza.MachineSetup
             // '%' is returned, so the result is "\Setup". The path must not be null.
             if (path.StartsWith("%"))
             {
-                var test = path.LastIndexOf("%", StringComparison.InvariantCultureIgnoreCase) + 1;
-                var option = path.Substring(0, test);
+                var variableEnd = path.LastIndexOf("%", StringComparison.InvariantCultureIgnoreCase) + 1;
+                var option = path.Substring(0, variableEnd);
                 option = Environment.GetEnvironmentVariable(option.Replace("%", ""));
-                if (string.IsNullOrEmpty(option)) return path.Substring(test);
-                if (path.Length > test)
+                if (string.IsNullOrEmpty(option)) return path.Substring(variableEnd);
+                if (path.Length > variableEnd)
                 {
-                    var suffix = path.Substring(test);
+                    var suffix = path.Substring(variableEnd);
                     // Leading separators are trimmed because Path.Combine returns the second
                     // argument alone when it is rooted. "\Setup" would otherwise discard the
                     // variable's value.
@@ -687,18 +687,18 @@ namespace Calriza.MachineSetup
         /// </summary>
         public static string GetBackupDisk()
         {
-            var partitionMap = new DiskInfoProvider();
+            var diskInfoProvider = new DiskInfoProvider();
             // Reduced to a form like "C:" to match the map's LogicalDisk values once their quotes
             // are trimmed. For example, "C:\Windows\system32" becomes "C:\" and then "C:".
             var systemDisk = Path.GetPathRoot(Environment.SystemDirectory).Replace("\\", "");
-            var map = partitionMap.GetDiskPartitionMap().ToList();
+            var map = diskInfoProvider.GetDiskPartitionMap().ToList();
             if (map.Count == 0) return GetLastFixedDisk();
             // Single throws if the system drive is missing from the map or appears in it more than
             // once.
             var systemPartitionMap = map.Single(x => string.Equals(x.LogicalDisk.Trim('"'), systemDisk, StringComparison.CurrentCultureIgnoreCase));
             // Holds the letters of FAT32 removable drives, lower-cased as "e:", so that those
             // partitions are passed over below.
-            var sameDiskLetter = DriveInfo.GetDrives().Where(x => x.IsReady
+            var fat32RemovableDiskLetters = DriveInfo.GetDrives().Where(x => x.IsReady
                                                                   && x.DriveType == DriveType.Removable &&
                                                                   x.DriveFormat.ToLower() == "fat32")
                 .Select(x => x.Name.Replace("\\", "").ToLower()).ToList();
@@ -708,7 +708,7 @@ namespace Calriza.MachineSetup
             if (partitions.Count == 0) return GetLastFixedDisk();
             foreach (var partition in partitions)
             {
-                if (sameDiskLetter.Contains(partition.LogicalDisk.Trim('"').ToLower())) continue;
+                if (fat32RemovableDiskLetters.Contains(partition.LogicalDisk.Trim('"').ToLower())) continue;
                 // The quotes are trimmed and a backslash appended, so "\"D:\"" is returned as
                 // "D:\", the same form as the DriveInfo names returned by the fallbacks.
                 return partition.LogicalDisk.Trim('"') + "\\";

@@ -29,9 +29,9 @@ namespace Calriza.MachineSetup
             _log.Info("Provjeravam FINA certifikate");
             // The flags start true, so a certificate that is already installed, or whose file
             // needs no download, does not count as a failure in the final summary.
-            bool certExists = true;
-            bool certExists1 = true;
-            bool certExists2 = true;
+            bool rootCaCertOk = true;
+            bool rootRdcca2015CertOk = true;
+            bool rdctduca2015CertOk = true;
             // Separates "nothing had to be installed" from "something was attempted", which picks
             // the summary message at the end.
             bool installationPerformed = false;
@@ -49,15 +49,15 @@ namespace Calriza.MachineSetup
                 {
                     _log.DebugFormat("Preuzimam Fina certifikat {0}", options.RootCaCertFile);
                     var client = FileLocations.DownloadConfiguration(FileLocations.FinaRootCaCertFileLocation(options), null);
-                    certExists = _progressHelper.DownloadWithProgress(client);
-                    if (!certExists)
+                    rootCaCertOk = _progressHelper.DownloadWithProgress(client);
+                    if (!rootCaCertOk)
                     {
                         _log.ErrorFormat("Fina certifikat {0} nije ispravno preuzet. Neće biti instaliran!",
                             options.RootCaCertFile);
                     }
                 }
 
-                if (certExists)
+                if (rootCaCertOk)
                 {
                     // Reads from the same location the download was written to.
                     byte[] cert = File.ReadAllBytes(FileLocations.FinaRootCaCertFileLocation(options));
@@ -76,7 +76,7 @@ namespace Calriza.MachineSetup
                     else
                     {
                         // A thumbprint mismatch counts as a failure, like a failed download.
-                        certExists = false;
+                        rootCaCertOk = false;
                         _log.ErrorFormat("Fina certifikat {0} ne odgovara očekivanom otisku. Neće biti instaliran!",
                             options.RootCaCertFile);
                     }
@@ -102,15 +102,15 @@ namespace Calriza.MachineSetup
                     var client =
                         FileLocations.DownloadConfiguration(
                             FileLocations.FinaRootRdcca2015CertFileLocation(options), null);
-                    certExists1 = _progressHelper.DownloadWithProgress(client);
-                    if (!certExists1)
+                    rootRdcca2015CertOk = _progressHelper.DownloadWithProgress(client);
+                    if (!rootRdcca2015CertOk)
                     {
                         _log.ErrorFormat("Fina certifikat {0} nije ispravno preuzet. Neće biti instaliran!",
                             options.RootRdcca2015CertFile);
                     }
                 }
 
-                if (certExists1)
+                if (rootRdcca2015CertOk)
                 {
                     byte[] cert = File.ReadAllBytes(FileLocations.FinaRootRdcca2015CertFileLocation(options));
 
@@ -124,7 +124,7 @@ namespace Calriza.MachineSetup
                     }
                     else
                     {
-                        certExists1 = false;
+                        rootRdcca2015CertOk = false;
                         _log.ErrorFormat("Fina certifikat {0} ne odgovara očekivanom otisku. Neće biti instaliran!",
                             options.RootRdcca2015CertFile);
                     }
@@ -149,15 +149,15 @@ namespace Calriza.MachineSetup
                     var client =
                         FileLocations.DownloadConfiguration(
                             FileLocations.FinaRdctduca2015CertFileLocation(options), null);
-                    certExists2 = _progressHelper.DownloadWithProgress(client);
-                    if (!certExists2)
+                    rdctduca2015CertOk = _progressHelper.DownloadWithProgress(client);
+                    if (!rdctduca2015CertOk)
                     {
                         _log.ErrorFormat("Fina certifikat {0} nije ispravno preuzet. Neće biti instaliran!",
                             options.Rdctduca2015CertFile);
                     }
                 }
 
-                if (certExists2)
+                if (rdctduca2015CertOk)
                 {
                     byte[] cert = File.ReadAllBytes(FileLocations.FinaRdctduca2015CertFileLocation(options));
 
@@ -171,7 +171,7 @@ namespace Calriza.MachineSetup
                     }
                     else
                     {
-                        certExists2 = false;
+                        rdctduca2015CertOk = false;
                         _log.ErrorFormat("Fina certifikat {0} ne odgovara očekivanom otisku. Neće biti instaliran!",
                             options.Rdctduca2015CertFile);
                     }
@@ -184,9 +184,9 @@ namespace Calriza.MachineSetup
 
             // The summary is written if a certificate was added or one failed. One failed
             // certificate among three turns the whole result into an error.
-            if (installationPerformed || !(certExists && certExists1 && certExists2))
+            if (installationPerformed || !(rootCaCertOk && rootRdcca2015CertOk && rdctduca2015CertOk))
             {
-                if (certExists && certExists1 && certExists2)
+                if (rootCaCertOk && rootRdcca2015CertOk && rdctduca2015CertOk)
                 {
                     _log.Info("Fina certifikati uspješno instalirani");
                 }

@@ -28,9 +28,9 @@ namespace Calriza.MachineSetup
 
                 // The file is looked for in the current working directory, named after the
                 // executing assembly. An assembly named "Setup" would read "Setup.log4net".
-                string assemblyLocation = System.IO.Directory.GetCurrentDirectory();
-                string executable = Assembly.GetExecutingAssembly().GetName().Name;
-                string configurationLocation = Path.Combine(assemblyLocation, executable + ".log4net");
+                string currentDirectory = System.IO.Directory.GetCurrentDirectory();
+                string assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+                string configurationLocation = Path.Combine(currentDirectory, assemblyName + ".log4net");
                 
                 if (File.Exists(configurationLocation))
                 {

@@ -44,9 +44,9 @@ namespace Calriza.MachineSetup
 
                     _log.Info("Instaliram SQL Server Management Studio");
 
-                    var setupParamaters = options.SetupCommandLineParameters;
+                    var setupParameters = options.SetupCommandLineParameters;
                     var taskFactory = new TaskFactory();
-                    var task = taskFactory.StartNew(() => GManagementStudio.Install(FileLocations.ManagementStudioSetupLocation(options), setupParamaters));
+                    var task = taskFactory.StartNew(() => GManagementStudio.Install(FileLocations.ManagementStudioSetupLocation(options), setupParameters));
                     _progressHelper.ShowIndeterminateProgress(() => task.IsCompleted);
 
                     if (task.Exception != null)

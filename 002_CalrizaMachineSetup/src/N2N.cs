@@ -49,9 +49,9 @@ namespace Calriza.MachineSetup
             {
                 if (global::MachineSetup.TapDriver.IsInstalled() == false)
                 {
-                    var td = new TapDriver(_log, _progressHelper);
-                    var dummy = new TapDriverOptions();
-                    td.Install(dummy);
+                    var tapDriver = new TapDriver(_log, _progressHelper);
+                    var tapDriverOptions = new TapDriverOptions();
+                    tapDriver.Install(tapDriverOptions);
                 }
                 if (File.Exists(options.EdgePath) == false)
                 {
@@ -256,10 +256,10 @@ namespace Calriza.MachineSetup
 
         private bool DownloadEdgeExe(string location)
         {
-            var url = Path.GetFileName(location);
+            var fileName = Path.GetFileName(location);
             if (FileLocations.ExeNeedsDownload(location))
             {
-                _log.InfoFormat("Preuzimam N2N datoteku {0}", url);
+                _log.InfoFormat("Preuzimam N2N datoteku {0}", fileName);
                 var client = FileLocations.DownloadExe(location, null);
                 return _progressHelper.DownloadWithProgress(client);
             }
@@ -291,10 +291,10 @@ namespace Calriza.MachineSetup
 
         private bool DownloadNssmExe(string location)
         {
-            var url = Path.GetFileName(location);
+            var fileName = Path.GetFileName(location);
             if (FileLocations.ExeNeedsDownload(location))
             {
-                _log.InfoFormat("Preuzimam NSSM installer {0}", url);
+                _log.InfoFormat("Preuzimam NSSM installer {0}", fileName);
                 var client = FileLocations.DownloadExe(location, null);
                 return _progressHelper.DownloadWithProgress(client);
             }
@@ -390,9 +390,9 @@ namespace Calriza.MachineSetup
                         + item.LastSeen.ToLocalTime().ToShortDateString().PadLeft(12, ' ')
                         + item.LastSeen.ToLocalTime().ToShortTimeString().PadLeft(6, ' ')
                         + item.Local.ToString().PadLeft(6, ' ')
-                        + item.Mode.Truncate(5).ToString().PadLeft(6, ' ')
-                        + item.MACAddress.ToString().PadLeft(18, ' ')
-                        + item.SockAddress.ToString().PadLeft(23, ' ')
+                        + item.Mode.Truncate(5).PadLeft(6, ' ')
+                        + item.MACAddress.PadLeft(18, ' ')
+                        + item.SockAddress.PadLeft(23, ' ')
                     );
             }
             _log.Info("".PadLeft(108, '='));

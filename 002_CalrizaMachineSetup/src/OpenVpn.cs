@@ -815,11 +815,11 @@ namespace Calriza.MachineSetup
         {
             if (path == null) throw new ArgumentNullException("path");
 
-            string keysDir = global::MachineSetup.OpenVpn.ConfigDir();
-            if (keysDir == null)
+            string configDir = global::MachineSetup.OpenVpn.ConfigDir();
+            if (configDir == null)
                 return false;
             var file = Path.GetFileName(path);
-            return File.Exists(Path.Combine(keysDir, file));
+            return File.Exists(Path.Combine(configDir, file));
         }
 
         /// <summary>

@@ -231,11 +231,10 @@ namespace Calriza.MachineSetup
             string deskDir = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             using (StreamWriter writer = new StreamWriter(deskDir + "\\" + options.ClientDesktopShortcutTitle + ".url"))
             {
-                string app = path;
                 writer.WriteLine("[InternetShortcut]");
-                writer.WriteLine("URL=file:///" + app);
+                writer.WriteLine("URL=file:///" + path);
                 writer.WriteLine("IconIndex=0");
-                string newPath = app.Replace('\\', '/');
+                string newPath = path.Replace('\\', '/');
                 writer.WriteLine("IconFile=" + newPath);
             }
             return true;

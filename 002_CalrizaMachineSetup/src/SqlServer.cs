@@ -799,7 +799,7 @@ namespace Calriza.MachineSetup
             // The default instance is matched without regard to case; any other name becomes a
             // named-instance data source.
             var server = string.Equals(options.InstanceName.ToLower(), "MSSQLSERVER".ToLower(), StringComparison.InvariantCultureIgnoreCase) 
-                ? "(LOCAL)" : "(LOCAL)\\" + options.InstanceName; ;
+                ? "(LOCAL)" : "(LOCAL)\\" + options.InstanceName;
 
             var connectionString = CalrizaDeployer.GetConnectionString(server, database);
             _log.DebugFormat("Generiran connection string {0}", connectionString);

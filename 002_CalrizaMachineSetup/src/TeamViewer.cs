@@ -203,14 +203,14 @@ namespace Calriza.MachineSetup
 
             }
 
-            var tv = Tv.GetTeamViewerId();
-            if (tv == 0L)
+            var teamViewerId = Tv.GetTeamViewerId();
+            if (teamViewerId == 0L)
             {
                 _log.Warn("TeamViewer ID nije pronađen!");
             }
             else
             {
-                _log.InfoFormat("TeamViewer ID {0}", tv);
+                _log.InfoFormat("TeamViewer ID {0}", teamViewerId);
             }
             WinApi.SetForegroundWindow(WinApi.GetConsoleWindow());
         }

@@ -1215,7 +1215,7 @@ namespace Cybevex
 
                 if (startupConfig.OpenVpnOptions.SifraUdaljenogStroja != null)
                 {
-                    if (!CalrizaIniFile.SetSifraIdaljenogStroja(startupConfig.OpenVpnOptions.SifraUdaljenogStroja.Value))
+                    if (!CalrizaIniFile.SetSifraUdaljenogStroja(startupConfig.OpenVpnOptions.SifraUdaljenogStroja.Value))
                         Globals.Log.Error("Zapisivanje šifre udaljenog stroja neuspješno");
                 }
 

@@ -57,7 +57,7 @@ namespace Cybevex.Tests
             Assert.True(CalrizaIniFile.SetSifraStroja(12));
             Assert.Equal(12, CalrizaIniFile.SifraStroja);
             Assert.Throws<ArgumentOutOfRangeException>(() => CalrizaIniFile.SetSifraStroja(0));
-            Assert.Throws<ArgumentOutOfRangeException>(() => CalrizaIniFile.SetSifraIdaljenogStroja(-1));
+            Assert.Throws<ArgumentOutOfRangeException>(() => CalrizaIniFile.SetSifraUdaljenogStroja(-1));
             Assert.Throws<ArgumentNullException>(() => CalrizaIniFile.SetServer(null));
 
             Assert.True(CalrizaIniFile.SetVpnProtokol(VpnProtokol.udp));
