@@ -16,8 +16,7 @@ namespace MachineSetup
         /// </summary>
         public static bool IsInstalled()
         {
-            var CPPRedistributableLocation = CppRedistributable.CPPRedistributableLocation();
-            return File.Exists(CPPRedistributableLocation);
+            return File.Exists(CPPRedistributableLocation());
         }
 
         private static string CPPRedistributableLocation()

@@ -21,8 +21,8 @@ namespace MachineSetup {
 
         private static string InstallLocation(string path) {
             if (path == null) return null;
-            var al = Path.GetDirectoryName(path);
-            return Directory.Exists(al) ? al : null;
+            var directory = Path.GetDirectoryName(path);
+            return Directory.Exists(directory) ? directory : null;
         }
 
 

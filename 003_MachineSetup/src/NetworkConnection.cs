@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
-using MachineSetup;
 
 namespace MachineSetup
 {

@@ -92,12 +92,12 @@ namespace MachineSetup {
         public static Process GetRunningAgentProcess() {
             // Process names are given without the ".exe" extension. Only the first match is
             // returned, or null when none; the caller owns the returned Process.
-            Process[] remotelyAgentTest = Process.GetProcessesByName(AgentProcessName);
-            return remotelyAgentTest.FirstOrDefault();
+            Process[] remotelyAgentProcesses = Process.GetProcessesByName(AgentProcessName);
+            return remotelyAgentProcesses.FirstOrDefault();
         }
         public static Process GetRunningClientProcess() {
-            Process[] remotelyClientProcess = Process.GetProcessesByName(ClientProcessName);
-            return remotelyClientProcess.FirstOrDefault();
+            Process[] remotelyClientProcesses = Process.GetProcessesByName(ClientProcessName);
+            return remotelyClientProcesses.FirstOrDefault();
         }
 
         public static bool IsServiceInstalled() {

@@ -50,21 +50,21 @@ namespace MachineSetup
             var success = process.ExitCode == 0;
             if (success)
             {
-                var sw = 0;
-                while (!IsServiceInstalled() && sw < 60)
+                var secondsWaited = 0;
+                while (!IsServiceInstalled() && secondsWaited < 60)
                 {
                     Thread.Sleep(1000);
-                    sw++;
+                    secondsWaited++;
                 }
 
                 if (IsServiceInstalled())
                 {
                     Log.Debug("Waiting for service to start");
-                    sw = 0;
-                    while (!IsServiceStarted() && sw < 30)
+                    secondsWaited = 0;
+                    while (!IsServiceStarted() && secondsWaited < 30)
                     {
                         Thread.Sleep(1000);
-                        sw++;
+                        secondsWaited++;
                     }
                     Thread.Sleep(5000);
                     Log.InfoFormat(@"RustDesk is installed");
@@ -96,11 +96,11 @@ namespace MachineSetup
             var success = process.ExitCode == 0;
             if (success)
             {
-                var sw = 0;
-                while (!IsServiceInstalled() && sw < 60)
+                var secondsWaited = 0;
+                while (!IsServiceInstalled() && secondsWaited < 60)
                 {
                     Thread.Sleep(1000);
-                    sw++;
+                    secondsWaited++;
                 }
 
                 if (IsServiceInstalled())
@@ -134,11 +134,11 @@ namespace MachineSetup
             var success = process.ExitCode == 0;
             if (success)
             {
-                var sw = 0;
-                while (GetExecutablePath(app) != null && sw < 60)
+                var secondsWaited = 0;
+                while (GetExecutablePath(app) != null && secondsWaited < 60)
                 {
                     Thread.Sleep(1000);
-                    sw++;
+                    secondsWaited++;
                 }
 
                 if (GetExecutablePath(app) == null)
@@ -283,7 +283,7 @@ namespace MachineSetup
                 Log.Warn("RustDesk is installed but config is missing.");
                 return false;
             }
-            var clientEncId = $"{encIdPrefix}'{newId}'"; ;
+            var clientEncId = $"{encIdPrefix}'{newId}'";
 
             ReplaceEncIdLine(ClientConfigPath, clientEncId);
 
@@ -405,8 +405,7 @@ namespace MachineSetup
 
         public static bool IsInstalled()
         {
-            var name = RegistryHelper.GetInstalledApplications().Any(x => x.ToLower().StartsWith("rustdesk"));
-            return name;
+            return RegistryHelper.GetInstalledApplications().Any(x => x.ToLower().StartsWith("rustdesk"));
         }
     }
 }

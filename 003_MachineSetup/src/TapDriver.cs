@@ -42,11 +42,11 @@ namespace MachineSetup
         /// </summary>
         public static bool IsInstalled()
         {
-            var intallLocation = InstallLocation();
-            if (intallLocation == null) return false;
+            var installLocation = InstallLocation();
+            if (installLocation == null) return false;
             if (DisplayName() == null) return false;
-            if (!File.Exists(Path.Combine(intallLocation, TapInstallPath))) return false;
-            if (!File.Exists(Path.Combine(intallLocation, DriverPath))) return false;
+            if (!File.Exists(Path.Combine(installLocation, TapInstallPath))) return false;
+            if (!File.Exists(Path.Combine(installLocation, DriverPath))) return false;
 
             return true;
         }
@@ -152,12 +152,12 @@ namespace MachineSetup
 
             if (networkInterfacesBefore.Count > 0)
                 Log.DebugFormat("Found TAP adapters {0}",
-                    string.Join(",", networkInterfacesBefore.Select(x => x.Name.ToString()).ToArray()));
+                    string.Join(",", networkInterfacesBefore.Select(x => x.Name).ToArray()));
             else
                 Log.Debug("No TAP adapters found");
 
             // The .inf path is quoted because the install folder may contain spaces.
-            var parameters = $"install {'\"'}{driverPath}{'\"'} tap0901";
+            var parameters = $"install \"{driverPath}\" tap0901";
 
             Log.DebugFormat("Running {0} with parameters {1}", tapPath, parameters);
             var process = OsUtils.StartProcess(tapPath, parameters);
@@ -170,7 +170,7 @@ namespace MachineSetup
 
             if (networkInterfacesAfter.Count > 0)
                 Log.DebugFormat("Found TAP adapters {0}",
-                    string.Join(",", networkInterfacesAfter.Select(x => x.Name.ToString()).ToArray()));
+                    string.Join(",", networkInterfacesAfter.Select(x => x.Name).ToArray()));
             else
                 Log.Debug("No TAP adapters found");
 
@@ -210,14 +210,14 @@ namespace MachineSetup
 
             if (networkInterfacesBefore.Count > 0)
                 Log.DebugFormat("Found TAP adapters {0}",
-                    string.Join(",", networkInterfacesBefore.Select(x => x.Name.ToString()).ToArray()));
+                    string.Join(",", networkInterfacesBefore.Select(x => x.Name).ToArray()));
             else
             {
                 Log.Debug("No TAP adapters found");
                 return true;
             }
 
-            var parameters = $"remove tap0901";
+            var parameters = "remove tap0901";
 
             Log.DebugFormat("Running {0} with parameters {1}", tapPath, parameters);
             var process = OsUtils.StartProcess(tapPath, parameters);
@@ -230,7 +230,7 @@ namespace MachineSetup
             if (networkInterfacesAfter.Count > 0)
             {
                 Log.DebugFormat("Failed to remove all  TAP adapters. Installed TAP adapters are {0}",
-                    string.Join(",", networkInterfacesAfter.Select(x => x.Name.ToString()).ToArray()));
+                    string.Join(",", networkInterfacesAfter.Select(x => x.Name).ToArray()));
                 return false;
             }
 

@@ -128,7 +128,7 @@ namespace MachineSetup.Utils
                     {
                         // Only subkeys with numeric names such as "0007" are kept. Any other
                         // subkey is skipped.
-                        if (int.TryParse(registryName, out int registryNumber))
+                        if (int.TryParse(registryName, out _))
                         {
                             using (RegistryKey registryKey = registryKeyCurrentControl.OpenSubKey(registryName))
                             {
@@ -191,16 +191,16 @@ namespace MachineSetup.Utils
 
             Log.Debug(@"Step 3");
 
-            NetworkInterface[] networkInterface = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 
             Log.Debug(@"Step 3");
 
             // Network interface is null?
-            if (!networkInterface.Any()) return false;
+            if (!networkInterfaces.Any()) return false;
 
             Log.Debug(@"Step 4");
 
-            var targetNetworkInterface = networkInterface.FirstOrDefault(x => String.Equals(x.Name, name, StringComparison.CurrentCultureIgnoreCase));
+            var targetNetworkInterface = networkInterfaces.FirstOrDefault(x => String.Equals(x.Name, name, StringComparison.CurrentCultureIgnoreCase));
 
             Log.Debug(@"Step 6");
 
@@ -220,14 +220,14 @@ namespace MachineSetup.Utils
             // netsh as single arguments, e.g. name="Ethernet 2" newname="LAN".
             string command = string.Format("interface set interface name={0}{1}{0} newname={0}{2}{0}", '\"', networkAdapter.Name, name);
 
-            var processStartInfor = new ProcessStartInfo("netsh", command)
+            var processStartInfo = new ProcessStartInfo("netsh", command)
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
 
-            using var process = new Process() { StartInfo = processStartInfor };
+            using var process = new Process() { StartInfo = processStartInfo };
             process.Start();
             process.WaitForExit();
             Log.DebugFormat(@"netsh finished with exit code {0}", process.ExitCode);
