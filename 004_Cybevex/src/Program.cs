@@ -443,8 +443,8 @@ namespace Cybevex
                 if (DiskUtils.IsSystemDiskNvme())
                 {
                     Log.DebugFormat("Sistemski disk je NVME");
-                    string data = DiskUtils.GetForcedSectorSize();
-                    if (data == null)
+                    string forcedSectorSize = DiskUtils.GetForcedSectorSize();
+                    if (forcedSectorSize == null)
                     {
                         Log.Info("Sistemski disk je NVME, podešavam veličinu disk sektora");
                         DiskUtils.SetForcedSectorSize();
@@ -1290,7 +1290,7 @@ namespace Cybevex
                 si.Version = sql.Version() ?? string.Empty;
                 si.Edition = sql.Edition() ?? string.Empty;
                 si.Instance = instance;
-                int? sifra = CalrizaDeployer.GetSifraServera(instance);
+                CalrizaDeployer.GetSifraServera(instance);
                 ret.Add(si);
             }
             return ret;
